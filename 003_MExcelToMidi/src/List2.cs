@@ -18,7 +18,7 @@ namespace MExcelToMidi
         /// <summary>
         /// Passes each value by reference, so the handler can change it in place.
         /// </summary>
-        public void apply(entryHandler handler)
+        public void apply(entryHandler<T> handler)
         {
             if (handler != null)
             {
@@ -52,7 +52,7 @@ namespace MExcelToMidi
         /// one that does not. The new value goes to the front if all of them meet it. Using
         /// "greater than" as cond keeps equal values in insertion order.
         /// </summary>
-        public void insertAfter(condition cond, T value)
+        public void insertAfter(condition<T> cond, T value)
         {
             Entry entry = this.newEntry(value);
             if (this.empty)

@@ -1,6 +1,4 @@
 using MExcelDefinition;
-using MExcelDefinition.TickList;
-using MExcelDefinition.TMidiEvent;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -369,7 +367,7 @@ namespace MExcelToMidi
         /// The chain of blocks. Writing fills block m_currSubBuf and then moves to the next one;
         /// blocks before it are full or closed.
         /// </summary>
-        class subBuffers
+        partial class subBuffers
         {
             uint m_currSubBuf;              // index to current idle subBuffer
             uint m_playIndex;               // time sorted events starts here

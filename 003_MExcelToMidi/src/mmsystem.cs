@@ -208,6 +208,15 @@ namespace MExcelToMidi
             return getMidiOutCaps(0);
         }
         /// <summary>
+        /// Get the capabilities of the given midi out device
+        /// </summary>
+        public static midiOutCaps getMidiOutCaps(uint deviceId)
+        {
+            midiOutCaps caps = new midiOutCaps();
+            midiOutGetDevCaps(deviceId, ref caps, Marshal.SizeOf(typeof(midiOutCaps)));
+            return caps;
+        }
+        /// <summary>
         /// Returns a readable text for a multimedia result code
         /// </summary>
         public static string mmResultToString(uint result)
