@@ -152,7 +152,8 @@ namespace MExcelToMidi
             bool flag = false;
             if (this.m_currentNoteOnTime < time)
             {
-                if (this.addPendingNoteOns(this.m_currentNoteOnTime, dTime))
+                // the queued notes belong to m_currentNoteOnTime, not to the time given here
+                if (this.addPendingNoteOns(this.m_currentNoteOnTime, (double)this.m_currentNoteOnTime / base.m_midiEventAdder.clocksPerBeat))
                 {
                     flag = true;
                 }
