@@ -51,7 +51,8 @@ namespace MExcelToMidi
                 {
                     if (num2 == 0)
                     {
-                        if (num == 0x7f)
+                        // num may just have moved up to 0x7f, which is taken only if it was tried.
+                        if (num == 0x7f && this.m_channelKeysInUse[num])
                         {
                             return 0;
                         }

@@ -157,7 +157,7 @@ namespace MExcelToMidi
 
 				case 0xE0: {
 					byte lsb = br.ReadByte ();
-					// The MSB arrives as lookAhead and the LSB as the following byte.
+					// The LSB arrives as lookAhead and the MSB as the following byte.
 					m_rdEvents.rdPitchBend (deltaTime, channel, lookAhead, lsb);
 					eventLength = 2;
 				} break;

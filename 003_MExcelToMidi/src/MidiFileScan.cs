@@ -82,7 +82,7 @@ namespace MExcelToMidi
         public void rdPitchBend(uint deltaTime, byte ch, byte lsb, byte msb)
         {
             this.m_time += deltaTime;
-            this.m_rdHandler.bend(this.m_time, ch, lsb, msb);
+            this.m_rdHandler.bend(this.m_time, ch, msb, lsb);
         }
 
         public void rdProgramChange(uint deltaTime, byte ch, byte program)
