@@ -76,9 +76,7 @@ namespace Tests
         [Fact]
         public void trialGivesPermissionOnlyWhileDaysRemain()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-            try
+            using (TrialFolder trial = new TrialFolder())
             {
                 MyCOMAddIn addIn = new MyCOMAddInClass();
                 bool permission = false;
@@ -88,28 +86,22 @@ namespace Tests
                 addIn.getDaysLeft(ref fresh);
                 Assert.True(0 < fresh);
 
-                string record = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Single();
-                File.WriteAllText(record, DateTime.UtcNow.Date.AddDays(-10).ToString("yyyy-MM-dd"));
+                trial.began(10);
                 addIn.getDaysLeft(ref days);
                 Assert.Equal(fresh - 10, days);
                 addIn.updateLatestCell(2, 3, 4);
                 addIn.getDaysLeft(ref days);
                 Assert.Equal(fresh - 10, days);
 
-                File.WriteAllText(record, DateTime.UtcNow.Date.AddDays(-fresh).ToString("yyyy-MM-dd"));
+                trial.began(fresh);
                 addIn.prepareCell(1, 0, 0, 0, ref permission);
                 Assert.False(permission);
                 addIn.getDaysLeft(ref days);
                 Assert.Equal(0, days);
 
-                File.WriteAllText(record, DateTime.UtcNow.Date.AddDays(100).ToString("yyyy-MM-dd"));
+                trial.began(-100);
                 addIn.getDaysLeft(ref days);
                 Assert.Equal(fresh, days);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-                Directory.Delete(folder, true);
             }
         }
 

@@ -97,4 +97,34 @@ namespace Tests
             File.Delete(path);
         }
     }
+
+    /// <summary>
+    /// The user's application data folder, where MCOMObjectLib keeps its trial, in a folder of
+    /// the test's own, so that the test begins a trial of its own.
+    /// </summary>
+    class TrialFolder : IDisposable
+    {
+        public readonly string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public TrialFolder()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", path);
+        }
+
+        /// <summary>
+        /// Moves the trial's first use the given days back.
+        /// </summary>
+        public void began(int daysAgo)
+        {
+            string record = Directory.GetFiles(path, "*", SearchOption.AllDirectories).Single();
+            File.WriteAllText(record, DateTime.UtcNow.Date.AddDays(-daysAgo).ToString("yyyy-MM-dd"));
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+        }
+    }
 }

@@ -176,7 +176,10 @@ namespace StreamControl {
 			}
 		}
 
-		public enum deadKey { LArrow, RArrow, Ctrl_LArrow, Ctrl_RArrow, Shift_LArrow, Shift_RArrow, CtrlShift_LArrow, CtrlShift_RArrow, Delete, Backspace };
+		public enum deadKey { LArrow, RArrow, Ctrl_LArrow, Ctrl_RArrow, Shift_LArrow, Shift_RArrow, CtrlShift_LArrow, CtrlShift_RArrow, Delete, Backspace,
+			VK_LEFT = LArrow, CTRL_VK_LEFT = Ctrl_LArrow, SHIFT_VK_LEFT = Shift_LArrow, CTRL_SHIFT_VK_LEFT = CtrlShift_LArrow,
+			VK_RIGHT = RArrow, CTRL_VK_RIGHT = Ctrl_RArrow, SHIFT_VK_RIGHT = Shift_RArrow, CTRL_SHIFT_VK_RIGHT = CtrlShift_RArrow,
+			VK_DELETE = Delete, VK_BACK = Backspace };
 
 		public void handleDeadKey(deadKey key) {
 			switch (key) {
@@ -285,18 +288,18 @@ namespace StreamControl {
 		}
 
 		private void Goto_Next_Click(object sender, RoutedEventArgs e) {
-			double refDbl;
+			double refDbl = 0;
 			// next and previous return false when there is no point to move to; the state is set
 			// to playing anyway.
-			if (m_streamControl.next(out refDbl))
+			if (m_streamControl.next(ref refDbl))
 				if (null != this.cbSetTime)
 					cbSetTime.Invoke(refDbl, refDbl);
 			setState(states.playing, "Goto_Next_Click");
 		}
 
 		private void Goto_Previous_Click(object sender, RoutedEventArgs e) {
-			double refDbl;
-			if (m_streamControl.previous(out refDbl))
+			double refDbl = 0;
+			if (m_streamControl.previous(ref refDbl))
 				if (null != this.cbSetTime)
 					cbSetTime.Invoke(refDbl, refDbl);
 			setState(states.playing, "Goto_Previous_Click");
@@ -449,10 +452,10 @@ namespace StreamControl {
 				m_streamControl.pause();
 			}
 			if (null != m_streamControl) {
-				double hist_refDbl;
+				double hist_refDbl = 0;
 				// The stream may adjust the requested time, so the displayed current time is taken
 				// from its return value rather than from the requested one.
-				this.m_currentTimeWF = m_streamControl.setStartTime(timeWF, out hist_refDbl);
+				this.m_currentTimeWF = m_streamControl.setStartTime(timeWF, ref hist_refDbl);
 				if (null != this.cbSetTime)
 					this.cbSetTime.Invoke(hist_refDbl, 0);
 			}

@@ -87,4 +87,17 @@ namespace MExcel
         int getVacantChannelNo(int deviceID, int prevChannelNo);
         void setDirty();
     }
+
+    /// <summary>
+    /// One event read from a MIDI file: its time in ticks, its kind, its channel (0 to 15), the
+    /// level processLevels gives it and the data of its kind.
+    /// </summary>
+    public struct gridEvent
+    {
+        public uint time;
+        public gridEventType type;
+        public byte ch0;
+        public uint level;
+        public gridUnion union;
+    }
 }

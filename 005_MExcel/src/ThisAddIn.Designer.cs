@@ -3,6 +3,14 @@ namespace MExcel
     [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObjectAttribute(0)]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase
     {
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "10.0.0.0")]
+        public ThisAddIn(global::Microsoft.Office.Tools.Excel.ApplicationFactory factory, global::System.IServiceProvider serviceProvider) :
+                base(factory, serviceProvider, "AddIn", "ThisAddIn")
+        {
+            Globals.Factory = factory;
+        }
+
         internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
         internal Microsoft.Office.Tools.SmartTagCollection VstoSmartTags;
 
@@ -147,6 +155,56 @@ namespace MExcel
             this.VstoSmartTags.Dispose();
             this.CustomTaskPanes.Dispose();
             base.OnShutdown();
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "10.0.0.0")]
+    internal sealed partial class Globals
+    {
+        private Globals()
+        {
+        }
+
+        private static ThisAddIn _ThisAddIn;
+
+        private static global::Microsoft.Office.Tools.Excel.ApplicationFactory _factory;
+
+        internal static ThisAddIn ThisAddIn
+        {
+            get
+            {
+                return _ThisAddIn;
+            }
+            set
+            {
+                if ((_ThisAddIn == null))
+                {
+                    _ThisAddIn = value;
+                }
+                else
+                {
+                    throw new System.NotSupportedException();
+                }
+            }
+        }
+
+        internal static global::Microsoft.Office.Tools.Excel.ApplicationFactory Factory
+        {
+            get
+            {
+                return _factory;
+            }
+            set
+            {
+                if ((_factory == null))
+                {
+                    _factory = value;
+                }
+                else
+                {
+                    throw new System.NotSupportedException();
+                }
+            }
         }
     }
 }

@@ -122,6 +122,7 @@ namespace MExcel
         private ModelessDlg m_playControl = null;
         private StatusDocument m_status;
         private bool m_subscribing;
+        private Excel_AppEvents m_appEvents;
 
         private cbDirty m_callbackIsDirty = null;
         private System.Windows.Threading.Dispatcher m_dispatcher = null;
@@ -1236,6 +1237,79 @@ namespace MExcel
         public listUpdatedDelegate listUpdated;
 
         public enum tmode { mode_beta, mode_demo, mode_normal }
+
+        /// <summary>
+        /// The start of the add-in: the MIDI server, the status document and MCOMObjectLib's
+        /// add-in, which Excel loads beside this one and whose Object is that add-in itself. It is
+        /// null when that add-in is not there, and cells can then not be read.
+        /// </summary>
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            sm_this = this;
+            m_excelServer = new MExcelServerMidi();
+            m_status = new StatusDocument();
+            try
+            {
+                object comAddIn = LbHelper.invokeMethod(LbHelper.getProperty(this.Application, "COMAddIns"), "Item", LbHelper.args("MCOMObject.MyCOMAddIn"));
+                m_myCOMAddIn = LbHelper.getProperty(comAddIn, "Object") as MCOMObjectLib.MyCOMAddIn;
+            }
+            catch (Exception ex)
+            {
+            }
+            testSubscribe();
+        }
+
+        private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
+        {
+            if (m_subscribing)
+            {
+                m_appEvents.Unadvise();
+                m_subscribing = false;
+            }
+            disposeStream();
+        }
+
+        /// <summary>
+        /// Subscribes once to Excel's application events, each forwarded to its Application_
+        /// handler.
+        /// </summary>
+        private void testSubscribe()
+        {
+            if (m_subscribing) return;
+            m_appEvents = Excel_AppEvents.Advise(this.Application);
+            if (m_appEvents == null) return;
+            m_subscribing = true;
+            m_appEvents.onAfterCalculate = Application_AfterCalculate;
+            m_appEvents.onSheetActivate = Application_SheetActivate;
+            m_appEvents.onSheetBeforeDoubleClick = (object Sh, object Target, ref bool Cancel) => Application_SheetBeforeDoubleClick(Sh, (Excel.Range)Target, ref Cancel);
+            m_appEvents.onSheetBeforeRightClick = (object Sh, object Target, ref bool Cancel) => Application_SheetBeforeRightClick(Sh, (Excel.Range)Target, ref Cancel);
+            m_appEvents.onSheetCalculate = Application_SheetCalculate;
+            m_appEvents.onSheetChange = (Sh, Target) => Application_SheetChange(Sh, (Excel.Range)Target);
+            m_appEvents.onSheetDeactivate = Application_SheetDeactivate;
+            m_appEvents.onSheetFollowHyperlink = (Sh, Target) => Application_SheetFollowHyperlink(Sh, (Excel.Hyperlink)Target);
+            m_appEvents.onSheetPivotTableUpdate = (Sh, Target) => Application_SheetPivotTableUpdate(Sh, (Excel.PivotTable)Target);
+            m_appEvents.onSheetSelectionChange = (Sh, Target) => Application_SheetSelectionChange(Sh, (Excel.Range)Target);
+            m_appEvents.onWindowActivate = (Wb, Wn) => Application_WindowActivate((Excel.Workbook)Wb, (Excel.Window)Wn);
+            m_appEvents.onWindowDeactivate = (Wb, Wn) => Application_WindowDeactivate((Excel.Workbook)Wb, (Excel.Window)Wn);
+            m_appEvents.onWindowResize = (Wb, Wn) => Application_WindowResize((Excel.Workbook)Wb, (Excel.Window)Wn);
+            m_appEvents.onWorkbookActivate = Wb => Application_WorkbookActivate((Excel.Workbook)Wb);
+            m_appEvents.onWorkbookAddinInstall = Wb => Application_WorkbookAddinInstall((Excel.Workbook)Wb);
+            m_appEvents.onWorkbookAddinUninstall = Wb => Application_WorkbookAddinUninstall((Excel.Workbook)Wb);
+            m_appEvents.onWorkbookAfterXmlExport = (Wb, Map, Url, Result) => Application_WorkbookAfterXmlExport((Excel.Workbook)Wb, (Excel.XmlMap)Map, Url, (Excel.XlXmlExportResult)Result);
+            m_appEvents.onWorkbookAfterXmlImport = (Wb, Map, IsRefresh, Result) => Application_WorkbookAfterXmlImport((Excel.Workbook)Wb, (Excel.XmlMap)Map, IsRefresh, (Excel.XlXmlImportResult)Result);
+            m_appEvents.onWorkbookBeforeClose = (object Wb, ref bool Cancel) => Application_WorkbookBeforeClose((Excel.Workbook)Wb, ref Cancel);
+            m_appEvents.onWorkbookBeforePrint = (object Wb, ref bool Cancel) => Application_WorkbookBeforePrint((Excel.Workbook)Wb, ref Cancel);
+            m_appEvents.onWorkbookBeforeSave = (object Wb, object SaveAsUI, ref bool Cancel) => Application_WorkbookBeforeSave((Excel.Workbook)Wb, (bool)SaveAsUI, ref Cancel);
+            m_appEvents.onWorkbookBeforeXmlExport = (object Wb, object Map, string Url, ref bool Cancel) => Application_WorkbookBeforeXmlExport((Excel.Workbook)Wb, (Excel.XmlMap)Map, Url, ref Cancel);
+            m_appEvents.onWorkbookBeforeXmlImport = (object Wb, object Map, string Url, bool IsRefresh, ref bool Cancel) => Application_WorkbookBeforeXmlImport((Excel.Workbook)Wb, (Excel.XmlMap)Map, Url, IsRefresh, ref Cancel);
+            m_appEvents.onWorkbookDeactivate = Wb => Application_WorkbookDeactivate((Excel.Workbook)Wb);
+            m_appEvents.onWorkbookNewSheet = (Wb, Sh) => Application_WorkbookNewSheet((Excel.Workbook)Wb, Sh);
+            m_appEvents.onWorkbookOpen = Wb => Application_WorkbookOpen((Excel.Workbook)Wb);
+            m_appEvents.onWorkbookPivotTableCloseConnection = (Wb, Target) => Application_WorkbookPivotTableCloseConnection((Excel.Workbook)Wb, (Excel.PivotTable)Target);
+            m_appEvents.onWorkbookPivotTableOpenConnection = (Wb, Target) => Application_WorkbookPivotTableOpenConnection((Excel.Workbook)Wb, (Excel.PivotTable)Target);
+            m_appEvents.onWorkbookRowsetComplete = (Wb, Description, Sheet, Success) => Application_WorkbookRowsetComplete((Excel.Workbook)Wb, Description, Sheet, Success);
+            m_appEvents.onWorkbookSync = (Wb, SyncEventType) => Application_WorkbookSync((Excel.Workbook)Wb, (Office.MsoSyncEventType)SyncEventType);
+        }
 
         #region VSTO Designer generated code
 

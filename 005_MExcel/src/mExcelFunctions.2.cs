@@ -110,4 +110,39 @@ namespace MExcel
         }
     }
 
+    /// <summary>
+    /// The channel levels a column has taken; each channel has the number of levels the callback
+    /// gives for it, and level indices count from 0.
+    /// </summary>
+    internal class reserve2D
+    {
+        private bool[][] m_reserved;
+
+        public reserve2D(int nChannels, int2int nLevels)
+        {
+            m_reserved = new bool[nChannels][];
+            for (int ch = 0; ch < nChannels; ch++)
+            {
+                m_reserved[ch] = new bool[nLevels(ch)];
+            }
+        }
+
+        public bool reserved(int ch, int level)
+        {
+            return m_reserved[ch][level];
+        }
+
+        public void reserve(int ch, int level)
+        {
+            m_reserved[ch][level] = true;
+        }
+
+        public void reset()
+        {
+            foreach (bool[] levels in m_reserved)
+            {
+                System.Array.Clear(levels, 0, levels.Length);
+            }
+        }
+    }
 }

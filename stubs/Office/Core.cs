@@ -65,3 +65,46 @@ namespace Microsoft.Office.Core
         public void Delete() { m_parent.properties.Remove(this); }
     }
 }
+
+namespace Microsoft.Office.Core
+{
+    // Declared for the add-in's ribbon, command bars and events, which do not run here.
+
+    public interface _IMsoDispObj
+    {
+        object Application { get; }
+        int Creator { get; }
+    }
+
+    public interface _IMsoOleAccDispObj : _IMsoDispObj
+    {
+    }
+
+    public interface IRibbonExtensibility
+    {
+        string GetCustomUI(string RibbonID);
+    }
+
+    public interface IRibbonUI
+    {
+        void Invalidate();
+    }
+
+    public interface IRibbonControl
+    {
+        string Id { get; }
+    }
+
+    public interface CommandBars : IEnumerable
+    {
+    }
+
+    public interface CommandBarButton
+    {
+    }
+
+    public enum MsoSyncEventType
+    {
+        msoSyncEventDownloadInitiated = 0,
+    }
+}

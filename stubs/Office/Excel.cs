@@ -425,6 +425,7 @@ namespace Microsoft.Office.Interop.Excel
         public FillFormat Fill { get; private set; }
         public LineFormat Line { get; private set; }
         public XlPlacement Placement { get; set; }
+        public object LockAspectRatio { get; set; }
 
         /// <summary>
         /// The cell under the shape's top left corner.
@@ -459,5 +460,97 @@ namespace Microsoft.Office.Interop.Excel
         xlMoveAndSize = 1,
         xlMove = 2,
         xlFreeFloating = 3,
+    }
+
+    // Declared for the add-in's event handlers and its diagnostics, which do not run here.
+
+    public class Hyperlink { }
+    public class PivotTable { }
+    public class Window { }
+    public class XmlMap { }
+
+    public enum XlXmlExportResult { xlXmlExportSuccess = 0, xlXmlExportValidationFailed = 1 }
+    public enum XlXmlImportResult { xlXmlImportSuccess = 0, xlXmlImportElementsTruncated = 1, xlXmlImportValidationFailed = 2 }
+    public enum XlPattern { xlPatternAutomatic = -4105, xlPatternNone = -4142, xlPatternSolid = 1 }
+    public enum XlOLEType { xlOLELink = 0, xlOLEEmbed = 1, xlOLEControl = 2 }
+
+    /// <summary>
+    /// Colours as Excel keeps them, blue in the high byte.
+    /// </summary>
+    public enum XlRgbColor
+    {
+        rgbRed = 255,
+        rgbDarkRed = 139,
+        rgbGreen = 32768,
+        rgbDarkGreen = 25600,
+        rgbBlue = 16711680,
+        rgbDarkBlue = 9109504,
+    }
+
+    public interface MenuBars : IEnumerable { }
+    public interface MenuBar { string Name { get; } IEnumerable Menus { get; } }
+    public interface Menu { string Caption { get; } }
+
+    public class Border
+    {
+        public object Color { get; set; }
+        public object ColorIndex { get; set; }
+        public int Creator { get; set; }
+        public object LineStyle { get; set; }
+        public object ThemeColor { get; set; }
+        public object TintAndShade { get; set; }
+        public object Weight { get; set; }
+    }
+
+    public class Interior
+    {
+        public object Color { get; set; }
+        public object ColorIndex { get; set; }
+        public int Creator { get; set; }
+        public object Pattern { get; set; }
+        public object PatternColor { get; set; }
+        public object PatternColorIndex { get; set; }
+        public object TintAndShade { get; set; }
+    }
+
+    public class ShapeRange
+    {
+        public object Adjustments { get; set; }
+        public string AlternativeText { get; set; }
+        public object AutoShapeType { get; set; }
+        public object BlackWhiteMode { get; set; }
+        public int ConnectionSiteCount { get; set; }
+        public object Connector { get; set; }
+        public int Count { get; set; }
+        public int Creator { get; set; }
+        public object Fill { get; set; }
+        public int ID { get; set; }
+        public object LockAspectRatio { get; set; }
+        public string Name { get; set; }
+        public object Shadow { get; set; }
+        public object Visible { get; set; }
+        public int ZOrderPosition { get; set; }
+        public Shape Item(object Index) { return null; }
+    }
+
+    public class OLEObject
+    {
+        public object AutoLoad { get; set; }
+        public Border Border { get; set; }
+        public int Creator { get; set; }
+        public object Enabled { get; set; }
+        public double Height { get; set; }
+        public double Width { get; set; }
+        public Interior Interior { get; set; }
+        public object Locked { get; set; }
+        public string Name { get; set; }
+        public object OLEType { get; set; }
+        public string OnAction { get; set; }
+        public object Placement { get; set; }
+        public object PrintObject { get; set; }
+        public string progID { get; set; }
+        public object Shadow { get; set; }
+        public ShapeRange ShapeRange { get; set; }
+        public object Visible { get; set; }
     }
 }
