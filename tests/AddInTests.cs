@@ -88,6 +88,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ribbonCallsOnlyCallbacksOfTheRibbonExtension()
+        {
+            System.Xml.Linq.XDocument ribbon = System.Xml.Linq.XDocument.Parse(new RibbonExtension(null).GetCustomUI("Microsoft.Excel.Workbook"));
+            string[] callbacks = ribbon.Descendants().SelectMany(e => e.Attributes()).Where(a => "onLoad" == a.Name || "onAction" == a.Name).Select(a => a.Value).ToArray();
+            Assert.Equal(new[] { "Copy", "Cut", "GroupCells", "InserGlobalEvent", "InsertChannelEvent", "InsertNoteEvent", "OnLoad", "OpenHelpIndex", "OpenMIDIsetup", "OpenPlayControl", "Paste", "ReadMidiFile", "SaveMidiFile" },
+                callbacks.OrderBy(c => c, StringComparer.Ordinal));
+            Assert.All(callbacks, c => Assert.NotNull(typeof(RibbonExtension).GetMethod(c)));
+            Assert.Equal(new[] { "idHelp", "idAbout" }, ribbon.Descendants().Where(e => "item" == e.Name.LocalName).Select(e => (string)e.Attribute("id")));
+        }
+
+        [Fact]
         public void worksheetFunctionsConvertKeysPitchesAndCents()
         {
             MExcelFunctions functions = new MExcelFunctions();
