@@ -59,7 +59,7 @@ namespace Tests
             Assert.Equal(new[] { 0u, 240u, 480u }, collected.notes.Select(n => n[0]));
             Assert.All(collected.notes, n => Assert.Equal(new uint[] { 64, 240 }, n.Skip(3)));
             Assert.Equal(Song.pitches.Select(Song.key), collected.keys, new DoubleComparer());
-            Assert.Equal(new[] { new uint[] { 0, 100000 } }, collected.tempos);
+            Assert.Equal(new[] { new uint[] { 0, (uint)(6e7 / Song.tempo) } }, collected.tempos);
             Assert.Equal(Enumerable.Range(0, 9).Select(ch => new uint[] { 0, (uint)ch, Song.program })
                 .Concat(Enumerable.Range(0, 9).Select(ch => new uint[] { 240, (uint)ch, 7 })), collected.programs);
         }

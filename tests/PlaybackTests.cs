@@ -76,7 +76,7 @@ namespace Tests
                     assertPlayed(log, 0, pbendMode, Song.pitches);
                     Assert.Equal(new[] { "0:0", "1:0", "2:0" }, times);
                     List<string[]> lines = log.lines();
-                    Assert.Contains(lines, l => "tempo" == l[2] && "100000" == l[3]);
+                    Assert.Contains(lines, l => "tempo" == l[2] && (6e7 / Song.tempo).ToString() == l[3]);
                     Assert.Contains(lines, l => (0xc0 | (pbendMode ? 0 : 1)) == StubLog.bytes(l)[0] && Song.program == StubLog.bytes(l)[1]);
 
                     // pause after the first note: nothing more plays until proceed goes on after it

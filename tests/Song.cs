@@ -15,7 +15,7 @@ namespace Tests
     /// </summary>
     static class Song
     {
-        public const double tempo = 600;
+        public const double tempo = 240;
         public const int program = 5;
         public static readonly double[] pitches = { 440, 450, 261.63 };
 
