@@ -312,7 +312,11 @@ uint32_t midiStreamOpen(int32_t *handle, int32_t *deviceID, int32_t cMidi, void 
     s->tempo = 500000;
     s->waitUs = -1;
     clock_gettime(CLOCK_MONOTONIC, &s->opened);
-    pthread_cond_init(&s->wake, NULL);
+    pthread_condattr_t attr;
+    pthread_condattr_init(&attr);
+    pthread_condattr_setclock(&attr, CLOCK_MONOTONIC);
+    pthread_cond_init(&s->wake, &attr);
+    pthread_condattr_destroy(&attr);
     pthread_t thread;
     pthread_create(&thread, NULL, streamThread, s);
     pthread_detach(thread);
