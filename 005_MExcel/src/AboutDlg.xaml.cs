@@ -10,7 +10,7 @@ namespace MExcel
 		public AboutDlg()
 		{
 			InitializeComponent();
-			textVersion.Text = "TonesInTune " + Assembly.GetExecutingAssembly().GetName().Version;
+			textVersion.Text = "MExcel " + Assembly.GetExecutingAssembly().GetName().Version;
 			textDaysLeft.Text = "Trial days left: " + ThisAddIn.daysLeft();
 		}
 	}

@@ -26,6 +26,14 @@ namespace MExcel
 			this.pbendMode = false;
 		}
 
+		/// <summary>
+		/// The grid offers its new-item row only for a type it can construct; the new part itself
+		/// comes from InstrumentTable's AddingNewItem handler.
+		/// </summary>
+		public InstrumentSettings()
+		{
+		}
+
 		public int instrumentNo { get; set; }
 		public List<int> midiChannels { get; set; }
 		public bool pbendMode { get; set; }

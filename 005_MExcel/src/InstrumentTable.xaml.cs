@@ -51,6 +51,31 @@ namespace MExcel
 			return m_instruments;
 		}
 
+		/// <summary>
+		/// A new row is a new part: the next part number, one channel that no other part on the
+		/// first device uses, program 0 and no pitch bend.
+		/// </summary>
+		private void Grid_AddingNewItem(object sender, AddingNewItemEventArgs e)
+		{
+			string deviceName = mmsystem.getMidiOutCaps().name;
+			int instrumentNo = 0;
+			List<int> usedChannels = new List<int>();
+			foreach (InstrumentSettings instrument in m_instruments)
+			{
+				instrumentNo = System.Math.Max(instrumentNo, instrument.instrumentNo + 1);
+				if (instrument.deviceName == deviceName)
+				{
+					usedChannels.AddRange(instrument.midiChannels);
+				}
+			}
+			int midiChannel = 1;
+			while (midiChannel < 16 && usedChannels.Contains(midiChannel))
+			{
+				++midiChannel;
+			}
+			e.NewItem = new InstrumentSettings(instrumentNo, midiChannel, 0, deviceName, 0);
+		}
+
 		private void Grid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
 		{
 			if (null != m_setDirty)
