@@ -183,7 +183,9 @@ namespace Tests
                 new byte[] { 50, 1, 101, 0 }, new byte[] { 50, 1, 100, 0 }, new byte[] { 50, 1, 6, 2 }, new byte[] { 50, 1, 101, 127 }, new byte[] { 50, 1, 100, 127 },
                 new byte[] { 60, 1, 101, 0 }, new byte[] { 60, 1, 100, 1 }, new byte[] { 60, 1, 6, 64 }, new byte[] { 60, 1, 38, 3 }, new byte[] { 60, 1, 101, 127 }, new byte[] { 60, 1, 100, 127 },
                 new byte[] { 70, 1, 99, 1 }, new byte[] { 70, 1, 98, 2 }, new byte[] { 70, 1, 6, 3 }, new byte[] { 70, 1, 99, 127 }, new byte[] { 70, 1, 98, 127 },
+                new byte[] { 75, 1, 101, 0 }, new byte[] { 75, 1, 100, 0 }, new byte[] { 75, 1, 6, 12 },
                 new byte[] { 80, 1, 7, 50 },
+                new byte[] { 90, 1, 101, 0 }, new byte[] { 90, 1, 100, 2 }, new byte[] { 90, 1, 6, 1 },
             };
             foreach (byte[] m in messages.Take(3))
                 events.addControl(m[0], m[1], m[2], m[3]);
@@ -195,7 +197,7 @@ namespace Tests
                 events.addControl(m[0], m[1], m[2], m[3]);
             events.checkPreviousControl();
 
-            Assert.Equal(new[] { "0 control 7 100 5", "10 control 10 64 0", "30 control 11 100 9", "40 control 64 127 0", "50 rpn 0 0 2 0", "60 rpn 0 1 64 3", "80 control 7 50 0" },
+            Assert.Equal(new[] { "0 control 7 100 5", "10 control 10 64 0", "30 control 11 100 9", "40 control 64 127 0", "50 rpn 0 0 2 0", "60 rpn 0 1 64 3", "75 rpn 0 0 12 0", "80 control 7 50 0", "90 rpn 0 2 1 0" },
                 processed(events).Where(e => gridEventType.note != e.type).Select(e => e.time + " " + e.type + " " + (gridEventType.rpn == e.type
                     ? e.union.rpn.idMsb + " " + e.union.rpn.idLsb + " " + e.union.rpn.valueMsb + " " + e.union.rpn.valueLsb
                     : e.union.control.control + " " + e.union.control.valueMSB + " " + e.union.control.valueLSB)));

@@ -80,6 +80,17 @@ namespace Tests
             Assert.True(cfg == read);
             Assert.Equal(cfg.deviceID, read.deviceID);
             Assert.Equal(cfg.midiChannels1, read.midiChannels1);
+            Assert.Empty(new instrumentCfg(new instrumentCfg(0, 0, new List<int>(), "none", pbendMode, 1, 0).ToString()).midiChannels1);
+        }
+
+        [Fact]
+        public void partSetupsEqualByTheirSettingsHashAlikeAndNoneEqualsNull()
+        {
+            instrumentCfg cfg = new instrumentCfg(3, 1, new List<int> { 2, 5 }, "strings", true, 2, 48);
+            Assert.Single(new HashSet<instrumentCfg> { cfg, new instrumentCfg(3, 0, new List<int> { 5, 2 }, "strings", true, 2, 48) });
+            Assert.False(cfg == null);
+            Assert.False(null == cfg);
+            Assert.False(cfg.Equals((instrumentCfg)null));
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
+using MCOMObjectLib;
 using MExcelDefinition;
 using MExcelToMidi;
 using Xunit;
@@ -45,6 +47,19 @@ namespace Tests
             Assert.Equal(pitches.Length, keys.Count);
             for (int i = 0; i < pitches.Length; ++i)
                 Assert.Equal(Song.key(pitches[i]), keys[i], 2);
+        }
+
+        /// <summary>
+        /// Opens the server on the cells; the semaphore counts its done callbacks.
+        /// </summary>
+        static SemaphoreSlim openOn(MExcelServerMidi server, List<cell_info_t> cells)
+        {
+            SemaphoreSlim done = new SemaphoreSlim(0);
+            server.adviceCallbacks(() => done.Release(), null, null);
+            server.open();
+            new EventAdder(server).addEvents(cells);
+            server.prepare();
+            return done;
         }
 
         [Theory]
@@ -123,6 +138,111 @@ namespace Tests
                     if (IMExcel_states.closed != server.state)
                         server.close();
                 }
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void aStartAfterASilencePlaysItsFirstNoteAtOnce(bool pbendMode)
+        {
+            using (StubLog log = new StubLog())
+            {
+                MExcelServerMidi server = new MExcelServerMidi();
+                if (!pbendMode)
+                {
+                    server.clearInstrumentCfgs();
+                    server.addInstrumentCfg(0, 1, new List<int> { 2 }, "retune", false, 1, 0);
+                }
+                SemaphoreSlim done = openOn(server, new List<cell_info_t> {
+                    Song.global(__MIDL___MIDL_itf_MCOMObject_0000_0001_0003.property_tempo, 0, Song.tempo),
+                    Song.note(0, 440, 0.25, 0.5), Song.note(3, 450, 1, 0.5) });
+                try
+                {
+                    double timeDbl = 0;
+                    int mark = log.lines().Count;
+                    Assert.Equal("3:0", server.setStartTime(new timeWithFraction("2"), ref timeDbl).ToString());
+                    server.proceed();
+                    Assert.True(done.Wait(5000));
+                    assertPlayed(log, mark, pbendMode, 450);
+                    // the stream's first message follows the start's context at once, not after
+                    // the 2.75 beats (687 ms) of silence before it
+                    List<string[]> lines = log.lines().Skip(mark).ToList();
+                    int first = lines.FindIndex(l => "short" == l[2] || "long" == l[2]);
+                    Assert.InRange(double.Parse(lines[first][0], CultureInfo.InvariantCulture) - double.Parse(lines[first - 1][0], CultureInfo.InvariantCulture), 0, 300);
+                }
+                finally
+                {
+                    server.close();
+                }
+            }
+        }
+
+        [Fact]
+        public void nextFromTheStartStepsToNotesAtTimeZero()
+        {
+            using (StubLog log = new StubLog())
+            {
+                MExcelServerMidi server = new MExcelServerMidi();
+                SemaphoreSlim done = openOn(server, new List<cell_info_t> { Song.note(0, 440, 1, 0.5), Song.note(0, 450, 1, 0.5) });
+                try
+                {
+                    double timeDbl = 1;
+                    Assert.True(server.next(ref timeDbl));
+                    Assert.Equal(0.0, timeDbl);
+                    Assert.True(done.Wait(5000));
+                    assertPlayed(log, 0, true, 440, 450);
+                }
+                finally
+                {
+                    server.close();
+                }
+            }
+        }
+
+        [Fact]
+        public void partsSharingADeviceSendOneTempoAndAPartOnAMissingDeviceIsLeftOut()
+        {
+            using (StubLog log = new StubLog())
+            {
+                MExcelServerMidi server = new MExcelServerMidi();
+                server.clearInstrumentCfgs();
+                server.addInstrumentCfg(0, 0, new List<int> { 1 }, "first", true, 1, 0);
+                server.addInstrumentCfg(1, 0, new List<int> { 2 }, "second", true, 1, 0);
+                server.addInstrumentCfg(2, 5, new List<int> { 3 }, "missing", true, 1, 0);
+                List<cell_info_t> cells = Song.cells();
+                cells.Insert(3, Song.note(0.5, 300, 1, 0.5, 1));
+                cells.Insert(4, Song.global(__MIDL___MIDL_itf_MCOMObject_0000_0001_0003.property_tempo, 1, Song.tempo));
+                cells.Add(Song.note(2.5, 350, 1, 0.5, 2));
+                SemaphoreSlim done = openOn(server, cells);
+                try
+                {
+                    server.proceed();
+                    Assert.True(done.Wait(5000));
+                    assertPlayed(log, 0, true, 440, 300, 450, 261.63);
+                    // the tempo change at beat 1 plays once from the stream
+                    Assert.Single(log.lines().SkipWhile(l => "short" != l[2]), l => "tempo" == l[2]);
+                }
+                finally
+                {
+                    server.close();
+                }
+            }
+        }
+
+        [Fact]
+        public void moreTimesThanOneBlockHoldsCanBeStartedAt()
+        {
+            MExcelServerMidi server = new MExcelServerMidi();
+            openOn(server, Enumerable.Range(0, 66000).Select(i => Song.note(i, 440, 0.5, 0.5)).ToList());
+            try
+            {
+                double timeDbl = 0;
+                Assert.Equal("65999:0", server.setStartTime(new timeWithFraction("65998.5"), ref timeDbl).ToString());
+            }
+            finally
+            {
+                server.close();
             }
         }
     }

@@ -139,7 +139,9 @@ namespace MExcelToMidi
 				
 				eventAdder.addNoteAdder (noteAdderBuffer as INoteAdderBuffer);
 				
-				m_midiEventAdders.Add (eventAdder);
+				// Instruments on one device share its event adder, which is listed once.
+				if (!m_midiEventAdders.Contains (eventAdder))
+					m_midiEventAdders.Add (eventAdder);
 			}
 		}
 

@@ -435,8 +435,8 @@ namespace MExcelToMidi
 		}
 
 		/// <summary>
-		/// Runs on the winmm callback thread. Only MOM_DONE takes the lock; the client callbacks
-		/// are invoked outside it.
+		/// Runs on the winmm callback thread. MOM_POSITIONCB and MOM_DONE take the lock; the
+		/// client callbacks are invoked outside it.
 		/// </summary>
 		void midiOutCallback(int handle, int msg, int instance, int param1, int param2)
 		{
@@ -448,22 +448,26 @@ namespace MExcelToMidi
 					// Only normal mode updates the current time; in previous and next mode the
 					// last position is kept and timeDbl stays 0.
 					double timeDbl = 0;
-					// The instance value passed to midiStreamOpen is the device ID, so it is the
-					// key of m_midiBuffers.
-					if (!m_midiBuffers.TryGetValue(instance, out positionBuffer)) { return; }
-					switch (m_playMode)
+					timeWithFraction tWF;
+					lock (m_syncObject)
 					{
-						case playModes.normal:
-							// the buffer's start time contains the leading zeroes
-							// whereas to current time ends with the last one
-							m_currentTime = positionBuffer.getCurrentTimeFromMidihdr(param1, out timeDbl);
-							break;
-						case playModes.previous:
-							break;
-						case playModes.next:
-							break;
+						// The instance value passed to midiStreamOpen is the device ID, so it is the
+						// key of m_midiBuffers.
+						if (!m_midiBuffers.TryGetValue(instance, out positionBuffer)) { return; }
+						switch (m_playMode)
+						{
+							case playModes.normal:
+								// the buffer's start time contains the leading zeroes
+								// whereas to current time ends with the last one
+								m_currentTime = positionBuffer.getCurrentTimeFromMidihdr(param1, out timeDbl);
+								break;
+							case playModes.previous:
+								break;
+							case playModes.next:
+								break;
+						}
+						tWF = new timeWithFraction(m_currentTime, m_clocksPerBeat);
 					}
-					timeWithFraction tWF = new timeWithFraction(m_currentTime, m_clocksPerBeat);
 					traceLine(traceLevels.all, "midiOutCallback<3, " + positionBuffer.name + ">, MOM_POSITIONCB, time: " + tWF);
 
 					if (null != m_callbackTime)
@@ -674,7 +678,8 @@ namespace MExcelToMidi
 				tDbl = 0;
 				if (buffer.getTimeLTE(ref time, ref tDbl))
 				{
-					if (startTime < time) // we are interested in the maximum time here
+					// Uses <= so that a time of 0 is still accepted, since the start value is 0.
+					if (startTime <= time) // we are interested in the maximum time here
 					{
 						startTime = time;
 						timeDblX = tDbl;
@@ -796,6 +801,8 @@ namespace MExcelToMidi
 				// deviceID is in/out param
 				uint result = mmsystem.midiStreamOpen(ref handle, ref deviceID, 1, Marshal.GetFunctionPointerForDelegate(m_callback), instrument.deviceID, mmsystem.CALLBACK_FUNCTION);
 				traceResult(result, "midiStreamOpen");
+				// A device that cannot be opened gets no buffer, so its instruments are left out.
+				if (0 != result) { return null; }
 				traceLine(traceLevels.all, "handle = " + handle);
 				traceLine(traceLevels.all, "deviceID = " + deviceID);
 				m_midiBuffers.Add(instrument.deviceID, buffer = new MidiBuffer(m_clocksPerBeat, (uint)deviceID, handle, instrument.name));

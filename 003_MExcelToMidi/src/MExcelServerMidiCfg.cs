@@ -53,9 +53,12 @@ namespace MExcelToMidi
 		public List<instrumentCfg> getInstrumentCfgs()
 		{
 			List<instrumentCfg> copiedInstrumentCfgs = new List<instrumentCfg>();
-			foreach (instrumentCfg iCfg in m_instrumentCfgs)
+			lock (m_syncObject)
 			{
-				copiedInstrumentCfgs.Add(iCfg);
+				foreach (instrumentCfg iCfg in m_instrumentCfgs)
+				{
+					copiedInstrumentCfgs.Add(iCfg);
+				}
 			}
 			return copiedInstrumentCfgs;
 		}

@@ -115,8 +115,9 @@ namespace MExcelToMidi
             }
 
             /// <summary>
-            /// Capacity is one block's length, not the total of all blocks; addTimeAndDataIndex
-            /// does not check for the end of the array.
+            /// Capacity is one step for each 12-byte event that all blocks can hold, since every
+            /// step starts at an event of its own; addTimeAndDataIndex does not check for the end
+            /// of the array.
             /// </summary>
             timeStep[] m_timeSteps;                 // dataIndices for each time
             /// <summary>
@@ -128,7 +129,7 @@ namespace MExcelToMidi
             public TimeSteps()
             {
                 m_timeStepIndices = new uint[m_bufferLength, m_nSubBuffers];
-                m_timeSteps = new timeStep[m_bufferLength];
+                m_timeSteps = new timeStep[m_bufferLength / 12 * m_nSubBuffers];
             }
 
             /// <summary>
@@ -996,15 +997,16 @@ namespace MExcelToMidi
                 }
 
                 uint timeStepTime = m_timeSteps.getTimeFromDataIndex(dataIndexGTE);
-                if (newStartTime < timeStepTime)
+                if (newStartTime <= timeStepTime)
                 {   // have to adjust the midiEvent delta time so that event starts at newStartTime
                     m_deltaTimeAdjustmentIndex = dataIndexGTE;
                     mmsystem.midiEventShort* pEvent = (mmsystem.midiEventShort*)
                         m_subBuffers.getBytesForReading(m_deltaTimeAdjustmentIndex);
                     m_deltaTimeBeforeAdjustment = pEvent->deltaTime;
-                    // Lengthens the first event's delay by the gap between the requested start and
-                    // its step. For example, start 90 with step at 100 adds 10 ticks.
-                    pEvent->deltaTime += timeStepTime - newStartTime;
+                    // The first event's delay becomes the gap between the requested start and its
+                    // step, instead of the gap to the unplayed event before it. For example, start
+                    // 90 with step at 100 waits 10 ticks.
+                    pEvent->deltaTime = timeStepTime - newStartTime;
                     m_deltaTimeAdjusted = true;
                 }
 
@@ -1076,7 +1078,7 @@ namespace MExcelToMidi
 
             // The first event in the whole chain gets delta 0. Every later event is timed relative
             // to the previous event written.
-            if (index2D.Zero == m_subBuffers.nextIndex)     // first record in buffer
+            if (index2D.Zero == index)     // first record in buffer
                 pEvent->deltaTime = 0;
             else
                 pEvent->deltaTime = time - m_latestBufferTime;

@@ -34,7 +34,7 @@ namespace MExcelToMidi
 			line = lines[2].Split('=');
 			midiChannels1 = new List<int>();
 			string s = line[1];
-			foreach (string v in s.Split(','))
+			foreach (string v in s.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
 			{
 				midiChannels1.Add(int.Parse(v));
 			}
@@ -76,6 +76,10 @@ namespace MExcelToMidi
 		/// </summary>
 		public bool Equals(instrumentCfg other)
 		{
+			if ((object)other == null)
+			{
+				return false;
+			}
 			if (other.instrumentNo != instrumentNo)
 			{
 				return false;
@@ -115,23 +119,23 @@ namespace MExcelToMidi
 		}
 
 		/// <summary>
-		/// Calls Equals on the left operand, so a null on the left throws instead of comparing.
+		/// Calls Equals on the left operand; a null on the left equals only null.
 		/// </summary>
 		public static bool operator ==(instrumentCfg iCfg1, instrumentCfg iCfg2)
 		{
-			return iCfg1.Equals(iCfg2);
+			return (object)iCfg1 == null ? (object)iCfg2 == null : iCfg1.Equals(iCfg2);
 		}
 
 		public static bool operator !=(instrumentCfg iCfg1, instrumentCfg iCfg2)
 		{
-			return !iCfg1.Equals(iCfg2);
+			return !(iCfg1 == iCfg2);
 		}
 
 		public override int GetHashCode()
 		{
-			// The hash uses the list reference and deviceID, which Equals ignores, and leaves out
-			// pbendMode and programID.
-			return instrumentNo ^ deviceID ^ midiChannels1.GetHashCode() ^ name.GetHashCode() ^ pbendRange;
+			// The hash leaves out deviceID and the channels, as Equals ignores the one and compares
+			// the other as a set, and leaves out pbendMode and programID.
+			return instrumentNo ^ name.GetHashCode() ^ pbendRange;
 		}
 
 		public int instrumentNo { get; private set; }

@@ -312,7 +312,7 @@ namespace MExcelToMidi
             result = mciSendString(@"open C:\temp\COMMUNICATOR_ringing.wav type waveaudio alias finch", null, 0, 0);
             result = mciSendString("set finch time format samples", null, 0, 0);
 
-            result = mciSendString("play finch", null, 0, 0);
+            result = mciSendString("play finch wait", null, 0, 0);
             result = mciSendString("close finch", null, 0, 0);
         }
 

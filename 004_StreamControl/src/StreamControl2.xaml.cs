@@ -267,6 +267,9 @@ namespace StreamControl {
 				int timerIndex = deviceID.Items.IndexOf(e.AddedItems[0]);
 				isDirty = true;
 				refreshEnabled = true;
+				// The stream is paused too, so that it does not play on behind the paused buttons.
+				if (null != m_streamControl && IMExcel_states.playing == m_streamControl.state)
+					m_streamControl.pause();
 				setState(states.paused, "callbackIsDirty");
 			}
 		}
@@ -339,6 +342,9 @@ namespace StreamControl {
 		}
 
 		private void Refresh_Click(object sender, RoutedEventArgs e) {
+			// Without a stream there is nothing to recalculate, as with Ctrl+C before one is set.
+			if (null == m_streamControl)
+				return;
 			if (states.playing == state)
 				setPaused("Refresh_Click");
 			Cursor liveCursor = this.Cursor;
@@ -451,6 +457,8 @@ namespace StreamControl {
 				setState(states.restarting, "setNewStartTime");
 				m_streamControl.pause();
 			}
+			// Without a stream the requested time is shown as it is.
+			this.m_currentTimeWF = timeWF;
 			if (null != m_streamControl) {
 				double hist_refDbl = 0;
 				// The stream may adjust the requested time, so the displayed current time is taken

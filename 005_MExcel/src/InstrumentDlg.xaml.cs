@@ -29,11 +29,10 @@ namespace MExcel
             m_ticksPerBeat = midiServer.clocksPerBeat;
             Horizontal.IsChecked = addIn.HorizontalEvents;
             TextTicksPerBeat.Text = m_ticksPerBeat.ToString();
-            // With a null list the validator and Escape handler are never attached and
-            // m_instruments stays null, so OK would throw on Clear.
+            // A null list is taken as no parts, so that OK and Cancel work on an empty list.
             if (instruments == null)
             {
-                return;
+                instruments = new List<InstrumentSettings>();
             }
             m_instruments = instruments;
             // ITable gets a copy of the list, so Cancel leaves m_instruments untouched; only OK

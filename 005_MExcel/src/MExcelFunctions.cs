@@ -22,7 +22,7 @@ namespace MExcel
         {
             // Get the base key for HKCR
             RegistryKey keyHCR = Registry.ClassesRoot;
-            keyHCR.CreateSubKey(GetSubKeyName(type));
+            keyHCR.CreateSubKey(GetSubKeyName(type)).Close();
         }
 
         /// <summary>

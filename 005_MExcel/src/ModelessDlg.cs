@@ -416,8 +416,10 @@ namespace MExcel
 				return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
 			}
 
-			//Read the KeyData
-			if ((int)lParam < 0)
+			//Read the KeyData. Only HC_ACTION (0) is handled: a negative code, or HC_NOREMOVE for a
+			//key peeked and left in the queue, goes on. A key release sets bit 31 of the key data,
+			//the low 32 bits of lParam, which are taken without an overflow check.
+			if (0 != code || (int)(long)lParam < 0)
 			{
 				return CallNextHookEx(IntPtr.Zero, code, wParam, lParam);
 			}

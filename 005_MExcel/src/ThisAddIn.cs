@@ -456,6 +456,7 @@ namespace MExcel
             }
             catch (Exception e)
             {
+                MessageBox.Show("Error: Could not read the events of sheet " + wsName + ". Original error: " + e.Message);
             }
         }
 
@@ -881,8 +882,8 @@ namespace MExcel
                     {
                         byte[] deviceIDs;
                         uint clocksPerBeat;
-                        // The stream is closed here only when reading succeeds. On an exception,
-                        // the handler below shows the message instead.
+                        // The stream is closed here when reading succeeds, and by the handler
+                        // below on an exception.
                         Excel.Workbook Wb = ReadIntoSheet.ReadMidiFile(this, stream, openFileDialog.FileName, out deviceIDs, out clocksPerBeat);
                         stream.Close();
 
@@ -924,6 +925,8 @@ namespace MExcel
                 }
                 catch (Exception ex)
                 {
+                    if (stream != null)
+                        stream.Close();
                     MessageBox.Show("Error: Could not read file from disk. Original error: " + ex.Message);
                 }
             }
@@ -978,8 +981,15 @@ namespace MExcel
                 }
 
                 IMidiServer midiServer = m_excelServer as IMidiServer;
-                MidiFileWriter mfWriter = new MidiFileWriter(stream, midiServer.getInstrumentCfgs(), midiServer.clocksPerBeat);
-                mfWriter.writeMidiFile(stream, m_latestCalculatedSequence);
+                try
+                {
+                    MidiFileWriter mfWriter = new MidiFileWriter(stream, midiServer.getInstrumentCfgs(), midiServer.clocksPerBeat);
+                    mfWriter.writeMidiFile(stream, m_latestCalculatedSequence);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Error: Could not write file to disk. Original error: " + ex.Message);
+                }
                 stream.Close();
                 if (m_playControl != null)
                 {

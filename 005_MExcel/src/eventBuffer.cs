@@ -251,8 +251,9 @@ namespace MExcel
         }
 
         /// <summary>
-        /// Writes out a pending controller MSB as an event with LSB 0. Otherwise it drops any
-        /// RPN/NRPN sequence in progress. Every non-controller add calls this first.
+        /// Writes out a pending controller MSB, or an RPN whose data entry MSB came, as an event
+        /// with LSB 0. Otherwise it drops any RPN/NRPN sequence in progress. Every non-controller
+        /// add calls this first.
         /// </summary>
         public void checkPreviousControl()
         {
@@ -260,6 +261,11 @@ namespace MExcel
             {
                 addControlGridEvent(m_accumulator.time, m_accumulator.ch0, m_accumulator.union.control.control, m_accumulator.union.control.valueMSB, 0);
                 m_accumulator.type = gridEventType.unknown;
+            }
+            else if (addState.RpnMsb == m_addState)
+            {
+                addRpnGridEvent(m_accumulator.time, m_accumulator.ch0, m_accumulator.union.rpn.idMsb, m_accumulator.union.rpn.idLsb, m_accumulator.union.rpn.valueMsb, 0);
+                m_addState = addState.none;
             }
             else m_addState = addState.none;
         }
@@ -486,6 +492,7 @@ namespace MExcel
                         switch (control)
                         {
                             case 6:
+                                m_accumulator.time = time;
                                 m_accumulator.union.rpn.valueMsb = value;
                                 m_addState = addState.RpnMsb;
                                 break;
@@ -520,10 +527,14 @@ namespace MExcel
                             m_addState = addState.RpnEndMsb;
                         }
                         else
+                        {
+                            checkPreviousControl();
                             addNewControl(time, ch0, control, value);
+                        }
                     }
                     else
                     {
+                        checkPreviousControl();
                         addNewControl(time, ch0, control, value);
                     }
                     break;
