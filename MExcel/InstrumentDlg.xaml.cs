@@ -6,11 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using i = MExcelToMidi;
+using MExcelToMidi;
 
 namespace MExcel
 {
-    using LinkedInstrument = InstrumentSettings;
     using System.Runtime.InteropServices;
     [ComVisible(false)]
     public partial class InstrumentDlg : Window
@@ -18,9 +17,9 @@ namespace MExcel
         private List<InstrumentSettings> m_instruments;
         private ThisAddIn m_addIn;
         private bool m_isDirty;
-        private i.IMidiServer m_midiServer;
+        private IMidiServer m_midiServer;
         private uint m_ticksPerBeat;
-        public InstrumentDlg(List<InstrumentSettings> instruments, ThisAddIn addIn, i.IMidiServer midiServer)
+        public InstrumentDlg(List<InstrumentSettings> instruments, ThisAddIn addIn, IMidiServer midiServer)
         {
             InitializeComponent();
             m_addIn = addIn;
@@ -50,11 +49,11 @@ namespace MExcel
         }
         private void ButtonOk_Click(object sender, RoutedEventArgs e)
         {
-            List<LinkedInstrument> newInstru = ITable.getInstruments();
+            List<InstrumentSettings> newInstru = ITable.getInstruments();
             // The caller's list object is refilled in place rather than replaced, so references
             // the caller holds see the new instruments.
             m_instruments.Clear();
-            foreach (LinkedInstrument item in newInstru)
+            foreach (InstrumentSettings item in newInstru)
             {
                 m_instruments.Add(item);
             }
@@ -87,7 +86,7 @@ namespace MExcel
 
         private void showInstruments()
         {
-            foreach (LinkedInstrument dlgInst in m_instruments)
+            foreach (InstrumentSettings dlgInst in m_instruments)
             {
             }
         }
