@@ -11,9 +11,6 @@ namespace MCOMObjectLib
         mcell_note = 0,
         mcell_channel = 1,
         mcell_global = 2,
-        note_e = mcell_note,
-        channel_e = mcell_channel,
-        global_e = mcell_global,
     }
 
     /// <summary>

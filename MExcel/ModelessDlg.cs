@@ -461,16 +461,16 @@ namespace MExcel
 					switch (modeKeysDown(keystates))
 					{
 					case modeKeys.none:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.VK_LEFT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.LArrow);
 						return 1;
 					case modeKeys.ctrl:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.CTRL_VK_LEFT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.Ctrl_LArrow);
 						return 1;
 					case modeKeys.shift:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.SHIFT_VK_LEFT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.Shift_LArrow);
 						return 1;
 					case modeKeys.ctrlShift:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.CTRL_SHIFT_VK_LEFT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.CtrlShift_LArrow);
 						return 1;
 					}
 					break;
@@ -478,24 +478,24 @@ namespace MExcel
 					switch (modeKeysDown(keystates))
 					{
 					case modeKeys.none:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.VK_RIGHT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.RArrow);
 						return 1;
 					case modeKeys.ctrl:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.CTRL_VK_RIGHT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.Ctrl_RArrow);
 						return 1;
 					case modeKeys.shift:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.SHIFT_VK_RIGHT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.Shift_RArrow);
 						return 1;
 					case modeKeys.ctrlShift:
-						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.CTRL_SHIFT_VK_RIGHT);
+						PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.CtrlShift_RArrow);
 						return 1;
 					}
 					break;
 				case eKey.VK_BACK:
-					PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.VK_BACK);
+					PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.Backspace);
 					return 1;
 				case eKey.VK_DELETE:
-					PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.VK_DELETE);
+					PlayControl.handleDeadKey(StreamControl.StreamControl2.deadKey.Delete);
 					return 1;
 				case eKey.VK_F1:
                     MExcel.ThisAddIn.showHelp(1003);

@@ -71,7 +71,7 @@ namespace MExcel
                 if (dtype != 0) return dtype;
                 switch (x.cellInfo.tag)
                 {
-                    case tag_t.note_e:
+                    case tag_t.mcell_note:
                         // Pitch is compared through a double, so only the sign matters. If y is
                         // higher, the result is 1 and y goes before x. So pitches 64 and 60 sort
                         // as 64, 60.
@@ -80,10 +80,10 @@ namespace MExcel
                         if (dt < 0) return -1;
                         break;
 
-                    case tag_t.channel_e:
+                    case tag_t.mcell_channel:
                         return ((int)(y.cellInfo.info.channel.prop)) - ((int)(x.cellInfo.info.channel.prop));
 
-                    case tag_t.global_e:
+                    case tag_t.mcell_global:
                         return ((int)(y.cellInfo.info.@global.prop)) - ((int)(x.cellInfo.info.@global.prop));
                 }
                 // Notes of equal pitch, and any other tags, count as equal. List.Sort is not
@@ -152,7 +152,7 @@ namespace MExcel
         private void Application_SheetActivate(object Sh)
         {
             StatusDocument.SetEvent("Application_SheetActivate");
-            if (m_xlMode == IMExcel_modes.mode_childwindow || m_xlMode == IMExcel_modes.mode_selection)
+            if (m_xlMode == IMExcel_modes.sheet || m_xlMode == IMExcel_modes.selection)
             {
                 setDirty();
             }
@@ -206,7 +206,7 @@ namespace MExcel
         /// </summary>
         private void Application_SheetSelectionChange(object Sh, Excel.Range Target)
         {
-            if (m_xlMode == IMExcel_modes.mode_selection)
+            if (m_xlMode == IMExcel_modes.selection)
             {
                 setDirty();
             }
@@ -313,7 +313,7 @@ namespace MExcel
             uint numMidiDevs = mmsystem.midiOutGetNumDevs();
             bool missingDev = false;
             this.HorizontalEvents = false;
-            m_xlMode = IMExcel_modes.mode_book;
+            m_xlMode = IMExcel_modes.book;
             foreach (Office.DocumentProperty agreeingCount in docprops)
             {
                 if (agreeingCount.Name.StartsWith(DocumentPropertyName_partSetup))
@@ -367,11 +367,11 @@ namespace MExcel
                     // Any other value, including a missing property, leaves whole-book mode.
                     if (agreeingCount.Value == DocumentPropertyName_mode_selection)
                     {
-                        m_xlMode = IMExcel_modes.mode_selection;
+                        m_xlMode = IMExcel_modes.selection;
                     }
                     else if (agreeingCount.Value == DocumentPropertyName_mode_sheet)
                     {
-                        m_xlMode = IMExcel_modes.mode_childwindow;
+                        m_xlMode = IMExcel_modes.sheet;
                     }
                 }
             }
@@ -555,13 +555,13 @@ namespace MExcel
             {
                 switch (xlMode)
                 {
-                    case IMExcel_modes.mode_book:
+                    case IMExcel_modes.book:
                         {
                             addCellsFromWorkbook(book, list);
                             break;
                         }
-                    case IMExcel_modes.mode_childwindow:
-                    case IMExcel_modes.mode_selection:
+                    case IMExcel_modes.sheet:
+                    case IMExcel_modes.selection:
                         {
                             string book_name = getNameByReflection(book);
                             addCellsFromWorksheet(book_name, Application.ActiveSheet, list);
@@ -675,10 +675,10 @@ namespace MExcel
             // book mode.
             switch(m_xlMode)
             {
-                case IMExcel_modes.mode_selection:
+                case IMExcel_modes.selection:
                     docprops.Add(DocumentPropertyName_mode, false, Office.MsoDocProperties.msoPropertyTypeString, DocumentPropertyName_mode_selection, System.Reflection.Missing.Value);
                     break;
-                case IMExcel_modes.mode_childwindow:
+                case IMExcel_modes.sheet:
                     docprops.Add(DocumentPropertyName_mode, false, Office.MsoDocProperties.msoPropertyTypeString, DocumentPropertyName_mode_sheet, System.Reflection.Missing.Value);
                     break;
             }
@@ -1031,18 +1031,18 @@ namespace MExcel
         }
 
         /// <summary>
-        /// A stale sequence reports open, so the play control asks for a recalculation. During
-        /// recalculation it reports ready. Otherwise the server's own state is used.
+        /// A stale sequence reports closed, so the play control asks for a recalculation. During
+        /// recalculation it reports openPrepared. Otherwise the server's own state is used.
         /// </summary>
         public IMExcel_states state 
         { 
             get 
             {
-                if (m_excelServer == null) return IMExcel_states.state_open;
+                if (m_excelServer == null) return IMExcel_states.closed;
                 if (m_isDirty)
                 {
-                    if (m_isCalculating) return IMExcel_states.state_ready;
-                    return IMExcel_states.state_open;
+                    if (m_isCalculating) return IMExcel_states.openPrepared;
+                    return IMExcel_states.closed;
                 }
                 return m_excelServer.state;
             } 
@@ -1056,15 +1056,15 @@ namespace MExcel
         {
             if (m_excelServer != null)
             {
-                if (IMExcel_states.state_proceeding == m_excelServer.state) 
+                if (IMExcel_states.playing == m_excelServer.state) 
                 { 
                     m_excelServer.pause(); 
                 }
-                if (IMExcel_states.state_prepare == m_excelServer.state) 
+                if (IMExcel_states.paused == m_excelServer.state) 
                 { 
                     m_excelServer.unprepare(); 
                 }
-                if (IMExcel_states.state_ready == m_excelServer.state)
+                if (IMExcel_states.openPrepared == m_excelServer.state)
                 { 
                     m_excelServer.close(); 
                 }
@@ -1110,16 +1110,16 @@ namespace MExcel
 
             m_isCalculating = true;
             m_latestCalculatedSequence = null;
-            if (IMExcel_states.state_proceeding == m_excelServer.state)
+            if (IMExcel_states.playing == m_excelServer.state)
             {
                 m_excelServer.pause();
             }
 
-            // An open server is opened. Otherwise it is unprepared, which drops the previously
+            // A closed server is opened. Otherwise it is unprepared, which drops the previously
             // added events.
-            if (IMExcel_states.state_open == m_excelServer.state) { m_excelServer.open(); }
+            if (IMExcel_states.closed == m_excelServer.state) { m_excelServer.open(); }
             else { m_excelServer.unprepare(); }
-            if (IMExcel_states.state_ready != m_excelServer.state) return;
+            if (IMExcel_states.openPrepared != m_excelServer.state) return;
 
             var list = new List<cell_info_t>();
             if (xlMode != m_xlMode || m_isDirty)
@@ -1129,7 +1129,7 @@ namespace MExcel
                 list.Sort(new note_info_t_comparer());
             }
 
-            if (IMExcel_modes.mode_selection != xlMode)
+            if (IMExcel_modes.selection != xlMode)
             {
                 m_latestCalculatedSequence = list;
             }
@@ -1180,7 +1180,7 @@ namespace MExcel
         /// </summary>
         public void selectCell(cell_info_t cell)
         {
-            bool _playing = (IMExcel_states.state_proceeding == state);
+            bool _playing = (IMExcel_states.playing == state);
             if (_playing)
             {
                 pause();

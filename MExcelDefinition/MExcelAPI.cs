@@ -6,17 +6,13 @@ namespace MExcelDefinition {
     /// Playback state reported by IMExcelPlay.state.
     /// </summary>
     public enum IMExcel_states {
-        closed, opened, paused, playing,
-        openPrepared = opened,
-        state_open = closed, state_ready = opened, state_prepare = paused, state_proceeding = playing,
+        closed, openPrepared, paused, playing,
     }
     /// <summary>
     /// Scope that recalculate works on.
     /// </summary>
     public enum IMExcel_modes {
         book, sheet, selection, none,
-        mode_book = book, mode_childwindow = sheet, mode_selection = selection,
-        normal = book, auxiliary = sheet, audit = selection,
     }
     public delegate void cbDone();
     public delegate void cbDirty();

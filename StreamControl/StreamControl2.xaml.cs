@@ -176,10 +176,7 @@ namespace StreamControl {
 			}
 		}
 
-		public enum deadKey { LArrow, RArrow, Ctrl_LArrow, Ctrl_RArrow, Shift_LArrow, Shift_RArrow, CtrlShift_LArrow, CtrlShift_RArrow, Delete, Backspace,
-			VK_LEFT = LArrow, CTRL_VK_LEFT = Ctrl_LArrow, SHIFT_VK_LEFT = Shift_LArrow, CTRL_SHIFT_VK_LEFT = CtrlShift_LArrow,
-			VK_RIGHT = RArrow, CTRL_VK_RIGHT = Ctrl_RArrow, SHIFT_VK_RIGHT = Shift_RArrow, CTRL_SHIFT_VK_RIGHT = CtrlShift_RArrow,
-			VK_DELETE = Delete, VK_BACK = Backspace };
+		public enum deadKey { LArrow, RArrow, Ctrl_LArrow, Ctrl_RArrow, Shift_LArrow, Shift_RArrow, CtrlShift_LArrow, CtrlShift_RArrow, Delete, Backspace };
 
 		public void handleDeadKey(deadKey key) {
 			switch (key) {
@@ -227,10 +224,10 @@ namespace StreamControl {
 			// on its UI thread.
 			streamControl.initializeStream(new cbDone(callbackDone), new cbTime(callbackTime), new cbDirty(callbackIsDirty), this.Dispatcher);
 			switch (mode) {
-			case IMExcel_modes.auxiliary:
+			case IMExcel_modes.sheet:
 				Mode.SelectedIndex = 1;
 				break;
-			case IMExcel_modes.audit:
+			case IMExcel_modes.selection:
 				Mode.SelectedIndex = 2;
 				break;
 			default:
@@ -312,13 +309,13 @@ namespace StreamControl {
 			if (sender == this.Mode) {
 				switch (Mode.SelectedIndex) {
 				case 0:
-					this.mode = IMExcel_modes.normal;
+					this.mode = IMExcel_modes.book;
 					break;
 				case 1:
-					this.mode = IMExcel_modes.auxiliary;
+					this.mode = IMExcel_modes.sheet;
 					break;
 				case 2:
-					this.mode = IMExcel_modes.audit;
+					this.mode = IMExcel_modes.selection;
 					break;
 				}
 				isDirty = true;
