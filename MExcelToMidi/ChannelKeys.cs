@@ -25,51 +25,51 @@ namespace MExcelToMidi
         /// </summary>
         public byte reserve(byte tryKey)
         {
-            byte num = tryKey, num2 = tryKey;
+            byte upKey = tryKey, downKey = tryKey;
             while (true)
             {
-                if (this.m_channelKeysInUse[num])
+                if (this.m_channelKeysInUse[upKey])
                 {
-                    if (num == 0x7f)
+                    if (upKey == 0x7f)
                     {
-                        if (num2 == 0)
+                        if (downKey == 0)
                         {
                             return 0;
                         }
                     }
                     else
                     {
-                        num = (byte) (num + 1);
+                        upKey = (byte) (upKey + 1);
                     }
                 }
                 else
                 {
-                    this.m_channelKeysInUse[num] = true;
-                    return num;
+                    this.m_channelKeysInUse[upKey] = true;
+                    return upKey;
                 }
-                if (this.m_channelKeysInUse[num2])
+                if (this.m_channelKeysInUse[downKey])
                 {
-                    if (num2 == 0)
+                    if (downKey == 0)
                     {
-                        // num may just have moved up to 0x7f, which is taken only if it was tried.
-                        if (num == 0x7f && this.m_channelKeysInUse[num])
+                        // upKey may just have moved up to 0x7f, which is taken only if it was tried.
+                        if (upKey == 0x7f && this.m_channelKeysInUse[upKey])
                         {
                             return 0;
                         }
                     }
                     else
                     {
-                        num2 = (byte) (num2 - 1);
+                        downKey = (byte) (downKey - 1);
                     }
                 }
                 else
                 {
-                    // num2 is free, so it is taken after leaving the loop.
+                    // downKey is free, so it is taken after leaving the loop.
                     break;
                 }
             }
-            this.m_channelKeysInUse[num2] = true;
-            return num2;
+            this.m_channelKeysInUse[downKey] = true;
+            return downKey;
         }
 
         public void reset()

@@ -188,34 +188,34 @@ namespace MExcelToMidi
         protected void checkList()
         {
             Entry entry;
-            uint num = 0, num2 = 0;
+            uint count1 = 0, count2 = 0;
             for (entry = this.front; entry != null; entry = entry.next)
             {
-                num++;   
+                count1++;   
             }
  
             for (entry = this.rear; entry != null; entry = entry.prev)
             {
-                num2++;
+                count2++;
             }
-            if (num != num2)
+            if (count1 != count2)
             {
-                string message = "Entrylist count1 = " + num + " !=  count2 = " + num2;
+                string message = "Entrylist count1 = " + count1 + " !=  count2 = " + count2;
                 throw new Exception(message);
             }
             
-            if (num != count)
+            if (count1 != count)
             {
-                string message = "Entrylist count1 = " + num + " !=  count = " + this.count;
+                string message = "Entrylist count1 = " + count1 + " !=  count = " + this.count;
                 throw new Exception(message);
             }
-            for (num2 = 0, entry = this.unused; entry != null; entry = entry.next)
+            for (count2 = 0, entry = this.unused; entry != null; entry = entry.next)
             {
-                num2++;
+                count2++;
             }
-            if ((num + num2) != this.nEntries)
+            if ((count1 + count2) != this.nEntries)
             {
-                string message = "Entrylist count1+count2 = " + (num + num2) + " !=  Entry.nEntries = " + this.nEntries;
+                string message = "Entrylist count1+count2 = " + (count1 + count2) + " !=  Entry.nEntries = " + this.nEntries;
                 throw new Exception(message);
             }
         }

@@ -118,11 +118,9 @@ namespace MExcelToMidi
         private string bytesToString(ref byte[] data)
         {
             StringBuilder builder = new StringBuilder();
-            byte[] buffer = data;
-            for (int i = 0; i < buffer.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
-                byte num2 = buffer[i];
-                builder.Append((char) num2);
+                builder.Append((char) data[i]);
             }
             return builder.ToString();
         }

@@ -55,26 +55,26 @@ namespace MExcelToMidi
         /// </summary>
         public static byte pitch2midi(double pitch, ref double keyFraction)
         {
-            double num = A440key + ((Math.Log(pitch) - log440) / log12thRoot2);
-            if (num < 0.0)
+            double keyNumber = A440key + ((Math.Log(pitch) - log440) / log12thRoot2);
+            if (keyNumber < 0.0)
             {
-                num = 0.0;
+                keyNumber = 0.0;
             }
-            else if (127.0 < num)
+            else if (127.0 < keyNumber)
             {
-                num = 127.0;
+                keyNumber = 127.0;
             }
-            byte num2 = (byte) num;
+            byte midiKey = (byte) keyNumber;
             // Rounds up when within 0.0003 of the next key, so floating-point error does not give
             // key n with a fraction close to 1. In that case keyFraction comes out slightly
             // negative.
-            if (0.0003 > ((num2 + 1) - num))
+            if (0.0003 > ((midiKey + 1) - keyNumber))
             {
-                num2 = (byte) (num2 + 1);
+                midiKey = (byte) (midiKey + 1);
             }
-            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiKey = " + num2);
-            keyFraction = num - num2;
-            return num2;
+            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiKey = " + midiKey);
+            keyFraction = keyNumber - midiKey;
+            return midiKey;
         }
 
         public void prepareEvent(double time)

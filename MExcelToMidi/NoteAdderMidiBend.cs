@@ -36,9 +36,9 @@ namespace MExcelToMidi
             public byte dequeue()
             {
                 base.checkList();
-                byte num2 = base.removeFromFront();
-                this.m_freeChannelsZ[num2] = null;
-                return num2;
+                byte channelZ = base.removeFromFront();
+                this.m_freeChannelsZ[channelZ] = null;
+                return channelZ;
             }
 
             public void enqueue(byte channelZ)
@@ -98,16 +98,16 @@ namespace MExcelToMidi
             {
                 this.m_pitchBendAdjustChannelsZ[i] = false;
             }
-            foreach (int num2 in midiChannels1)
+            foreach (int channel1 in midiChannels1)
             {
-                this.m_pitchBendAdjustChannelsZ[num2 - 1] = true;
+                this.m_pitchBendAdjustChannelsZ[channel1 - 1] = true;
             }
         }
 
         public int addBend(double value, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
@@ -115,7 +115,7 @@ namespace MExcelToMidi
             {
                 if (this.m_pitchBendAdjustChannelsZ[i])
                 {
-                    base.m_midiEventAdder.addPitchBendEvent(num, i, value);
+                    base.m_midiEventAdder.addPitchBendEvent(midiTime, i, value);
                 }
             }
             return 0;
@@ -123,8 +123,8 @@ namespace MExcelToMidi
 
         public int addControl(int control, double value, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
@@ -132,7 +132,7 @@ namespace MExcelToMidi
             {
                 if (this.m_pitchBendAdjustChannelsZ[i])
                 {
-                    base.m_midiEventAdder.addControlEvent(num, i, (byte) control, value);
+                    base.m_midiEventAdder.addControlEvent(midiTime, i, (byte) control, value);
                 }
             }
             return 0;
@@ -140,8 +140,8 @@ namespace MExcelToMidi
         
         public int addNote(double pitch, double time, double length, double expression)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
@@ -151,16 +151,16 @@ namespace MExcelToMidi
             // Scales the fraction to the bend range. With a range of 2, a half semitone gives
             // 0.25, which is 8192 + 2048 = 10240.
             keyFraction /= this.m_pBendRange;
-            int maxValue = 0x2000 + ((int) (8192.0 * keyFraction));
-            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiBend = " + maxValue + ", keyAdjust = " + keyFraction);
+            int midiBend = 0x2000 + ((int) (8192.0 * keyFraction));
+            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiBend = " + midiBend + ", keyAdjust = " + keyFraction);
             byte velocity = NoteAdderBase<Tout>.expression2velocity(expression);
             MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiVelocity = " + velocity);
             if (length < 0.0)
             {
                 length = 0.0;
             }
-            uint num3 = base.m_midiEventAdder.time2midi(time + length);
-            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiNoteOffTime = " + num3);
+            uint noteOffTime = base.m_midiEventAdder.time2midi(time + length);
+            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiNoteOffTime = " + noteOffTime);
             if (!base.m_midiEventAdder.checkRoomForEvents(2))
             {
                 MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.errors, "NoteAdderMidiBend.addNote: checkRoomForEvents failed\n");
@@ -185,16 +185,16 @@ namespace MExcelToMidi
                 channelZ = this.m_pitchBendAdjustFreeChannels.dequeue();
             }
             // The bend goes first so the note starts already at the right pitch.
-            base.m_midiEventAdder.addPitchBendEventCB(num, time, channelZ, (byte) (0x7f & (maxValue >> 7)), (byte) (0x7f & maxValue));
-            base.m_midiEventAdder.addNoteOnEvent(num, time, channelZ, midiKey, velocity);
-            base.m_midiEventAdder.addToPendingNoteOffs(num3, channelZ, midiKey, this);
+            base.m_midiEventAdder.addPitchBendEventCB(midiTime, time, channelZ, (byte) (0x7f & (midiBend >> 7)), (byte) (0x7f & midiBend));
+            base.m_midiEventAdder.addNoteOnEvent(midiTime, time, channelZ, midiKey, velocity);
+            base.m_midiEventAdder.addToPendingNoteOffs(noteOffTime, channelZ, midiKey, this);
             return 0;
         }
 
         public int addProgramChange(int program, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
@@ -202,7 +202,7 @@ namespace MExcelToMidi
             {
                 if (this.m_pitchBendAdjustChannelsZ[i])
                 {
-                    base.m_midiEventAdder.addProgramChangeEvent(num, (byte) i, (byte) program);
+                    base.m_midiEventAdder.addProgramChangeEvent(midiTime, (byte) i, (byte) program);
                 }
             }
             return 0;
@@ -210,8 +210,8 @@ namespace MExcelToMidi
 
         protected override int addRpn(int control, int number, int value, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
@@ -219,7 +219,7 @@ namespace MExcelToMidi
             {
                 if (this.m_pitchBendAdjustChannelsZ[i])
                 {
-                    base.m_midiEventAdder.addRpnEvent(num, i, (byte) control, number, value);
+                    base.m_midiEventAdder.addRpnEvent(midiTime, i, (byte) control, number, value);
                 }
             }
             return 0;

@@ -22,23 +22,23 @@ namespace MExcelToMidi
 
         public int addBend(double value, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
-            base.m_midiEventAdder.addPitchBendEvent(num, this.m_channelZ, value);
+            base.m_midiEventAdder.addPitchBendEvent(midiTime, this.m_channelZ, value);
             return 0;
         }
 
         public int addControl(int control, double value, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
-            base.m_midiEventAdder.addControlEvent(num, this.m_channelZ, (byte) control, value);
+            base.m_midiEventAdder.addControlEvent(midiTime, this.m_channelZ, (byte) control, value);
             return 0;
         }
 
@@ -52,21 +52,21 @@ namespace MExcelToMidi
             {
                 return 0;
             }
-            uint num = base.m_midiEventAdder.time2midi(time);
-            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiNoteOnTime = " + num);
-            base.m_midiEventAdder.addPendingNoteOffsNotAfter(num, time);
+            uint midiTime = base.m_midiEventAdder.time2midi(time);
+            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "midiNoteOnTime = " + midiTime);
+            base.m_midiEventAdder.addPendingNoteOffsNotAfter(midiTime, time);
             this.m_pendingNoteOns.insertAtRear(new noteInfo(pitch, length, expression));
             return 0;
         }
 
         public int addProgramChange(int program, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
-            base.m_midiEventAdder.addProgramChangeEvent(num, this.m_channelZ, (byte) program);
+            base.m_midiEventAdder.addProgramChangeEvent(midiTime, this.m_channelZ, (byte) program);
             return 0;
         }
 
@@ -113,12 +113,12 @@ namespace MExcelToMidi
 
         protected override int addRpn(int control, int number, int value, double time)
         {
-            uint num;
-            if (!base.prepareEvent(time, out num))
+            uint midiTime;
+            if (!base.prepareEvent(time, out midiTime))
             {
                 return 0;
             }
-            base.m_midiEventAdder.addRpnEvent(num, this.m_channelZ, (byte) control, number, value);
+            base.m_midiEventAdder.addRpnEvent(midiTime, this.m_channelZ, (byte) control, number, value);
             return 0;
         }
 
@@ -149,17 +149,17 @@ namespace MExcelToMidi
         /// </summary>
         public bool update(uint time, double dTime)
         {
-            bool flag = false;
+            bool renewed = false;
             if (this.m_currentNoteOnTime < time)
             {
                 // the queued notes belong to m_currentNoteOnTime, not to the time given here
                 if (this.addPendingNoteOns(this.m_currentNoteOnTime, (double)this.m_currentNoteOnTime / base.m_midiEventAdder.clocksPerBeat))
                 {
-                    flag = true;
+                    renewed = true;
                 }
                 this.m_currentNoteOnTime = time;
             }
-            return flag;
+            return renewed;
         }
     }
 }

@@ -26,15 +26,15 @@ namespace MExcelToMidi
             double keyFraction = 0.0;
             byte tuningKey = NoteAdderBase<IntPtr>.pitch2midi(info.pitch, ref keyFraction);
             MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "tuningKey = " + tuningKey);
-            int maxValue = (int) (16384.0 * keyFraction);
-            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "keyFraction = " + keyFraction + ", keyAdjust = " + maxValue);
+            int keyAdjust = (int) (16384.0 * keyFraction);
+            MExcelServerMidi.traceLine(MExcelServerMidi.traceLevels.all, "keyFraction = " + keyFraction + ", keyAdjust = " + keyAdjust);
             // Keeps key 127 from carrying a full 0x3fff adjustment; it is held one step below.
-            if ((0x7f == tuningKey) && (0x3fff == maxValue))
+            if ((0x7f == tuningKey) && (0x3fff == keyAdjust))
             {
-                maxValue = 0x3ffe;
+                keyAdjust = 0x3ffe;
             }
-            byte keyAdjustLo = (byte) (0x7f & maxValue);
-            byte keyAdjustHi = (byte) (0x7f & (maxValue >> 7));
+            byte keyAdjustLo = (byte) (0x7f & keyAdjust);
+            byte keyAdjustHi = (byte) (0x7f & (keyAdjust >> 7));
             byte tableKey = this.m_localChannelKeys.reserve(tuningKey);
             info.tableKey = tableKey;
             this.writeTuningData(tableKey, tuningKey, keyAdjustHi, keyAdjustLo);
