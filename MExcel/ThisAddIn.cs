@@ -314,13 +314,13 @@ namespace MExcel
             bool missingDev = false;
             this.HorizontalEvents = false;
             m_xlMode = IMExcel_modes.book;
-            foreach (Office.DocumentProperty agreeingCount in docprops)
+            foreach (Office.DocumentProperty docprop in docprops)
             {
-                if (agreeingCount.Name.StartsWith(DocumentPropertyName_partSetup))
+                if (docprop.Name.StartsWith(DocumentPropertyName_partSetup))
                 {
                     try
                     {
-                        instrumentCfg icfg = new instrumentCfg(agreeingCount.Value);
+                        instrumentCfg icfg = new instrumentCfg(docprop.Value);
                         // Existing configurations are cleared only when the first part property is
                         // found. A workbook with no part setup leaves the current configurations
                         // in place.
@@ -342,15 +342,15 @@ namespace MExcel
                     {
                     }
                 }
-                else if (agreeingCount.Name.StartsWith(DocumentPropertyName_horizontalEvents))
+                else if (docprop.Name.StartsWith(DocumentPropertyName_horizontalEvents))
                 {
                     // Only the property's presence is checked. Save writes it only when the flag
                     // is true.
                     this.HorizontalEvents = true;
                 }
-                else if (agreeingCount.Name.StartsWith(DocumentPropertyName_ticksPerBeat))
+                else if (docprop.Name.StartsWith(DocumentPropertyName_ticksPerBeat))
                 {
-                    uint clocksPerBeat = (uint)agreeingCount.Value;
+                    uint clocksPerBeat = (uint)docprop.Value;
                     // Accepted range is 1 to 0x7FFF. Any other value falls back to 240 ticks per
                     // beat.
                     if (0 < clocksPerBeat && clocksPerBeat < 0x8000)
@@ -362,14 +362,14 @@ namespace MExcel
                         server.clocksPerBeat = 240U;
                     }
                 }
-                else if (agreeingCount.Name.StartsWith(DocumentPropertyName_mode))
+                else if (docprop.Name.StartsWith(DocumentPropertyName_mode))
                 {
                     // Any other value, including a missing property, leaves whole-book mode.
-                    if (agreeingCount.Value == DocumentPropertyName_mode_selection)
+                    if (docprop.Value == DocumentPropertyName_mode_selection)
                     {
                         m_xlMode = IMExcel_modes.selection;
                     }
-                    else if (agreeingCount.Value == DocumentPropertyName_mode_sheet)
+                    else if (docprop.Value == DocumentPropertyName_mode_sheet)
                     {
                         m_xlMode = IMExcel_modes.sheet;
                     }

@@ -61,7 +61,7 @@ namespace MExcel
         /// message (controls 32 to 63).
         /// </summary>
         byte[][] m_latestControls32msb;
-        uint m_oaLatestTime;
+        uint m_latestTime;
 
         /// <summary>
         /// Holds a controller MSB or an RPN/NRPN message sequence that is not yet complete. It is
@@ -246,7 +246,7 @@ namespace MExcel
                 m_latestControls32msb[chIndx][11] = 100;
             }
             m_accumulator.type = gridEventType.unknown;
-            m_oaLatestTime = 0;
+            m_latestTime = 0;
             m_addState = addState.none;
         }
 
@@ -285,7 +285,7 @@ namespace MExcel
 
         private void timeCheck(uint time)
         {
-            m_oaLatestTime = time;
+            m_latestTime = time;
         }
         public void addNoteOff(uint time, byte ch0, byte key, byte vel)
         {

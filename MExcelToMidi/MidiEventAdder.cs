@@ -184,16 +184,16 @@ namespace MExcelToMidi
 			int value_i = (int) Math.Round (((double)((1 << 14) - 1)) * value);
 			byte msb = (byte)(value_i >> 7);
 			byte lsb = (byte)(value_i & 127);
-			mmsystem.shortEvent_union shortEvent4 = mmsystem.mkEventBend (midiChannelZ, msb, lsb);
-			addMidievent (shortEvent4.msg, time);
+			mmsystem.shortEvent_union shortEvent = mmsystem.mkEventBend (midiChannelZ, msb, lsb);
+			addMidievent (shortEvent.msg, time);
 			
 			addHistoryPitchBend (time, midiChannelZ, msb, lsb);
 		}
 		
 		public void addPitchBendEventCB (uint time, double dTime, byte midiChannelZ, byte msb, byte lsb)
 		{
-			mmsystem.shortEvent_union shortEvent4 = mmsystem.mkEventBend (midiChannelZ, msb, lsb);
-			addMidieventCB (shortEvent4.msg, time, dTime);
+			mmsystem.shortEvent_union shortEvent = mmsystem.mkEventBend (midiChannelZ, msb, lsb);
+			addMidieventCB (shortEvent.msg, time, dTime);
 		}
 
 		public void addProgramChangeEvent (uint time, byte midiChannel, byte program)
@@ -217,10 +217,9 @@ namespace MExcelToMidi
 				adder.update (ticks, time);
 			}
 
-			// 6e7 divided by beats per minute gives microseconds per beat, e.g. 120 gives 500000,
-			// despite the variable name.
-			double beatPerMin = Math.Round (6e7 / tempo);
-			addTempoChangeEvent (ticks, (int)beatPerMin);
+			// 6e7 divided by beats per minute gives microseconds per beat, e.g. 120 gives 500000.
+			double microSecondsPerBeat = Math.Round (6e7 / tempo);
+			addTempoChangeEvent (ticks, (int)microSecondsPerBeat);
 		}
 		
 		public void addToPendingNoteOffs (uint time, byte channelZ, byte key, INoteAdderBuffer adder)

@@ -156,9 +156,9 @@ namespace MExcelToMidi
 				} break;
 
 				case 0xE0: {
-					byte lsb = br.ReadByte ();
+					byte msb = br.ReadByte ();
 					// The LSB arrives as lookAhead and the MSB as the following byte.
-					m_rdEvents.rdPitchBend (deltaTime, channel, lookAhead, lsb);
+					m_rdEvents.rdPitchBend (deltaTime, channel, lookAhead, msb);
 					eventLength = 2;
 				} break;
 			}

@@ -14,7 +14,7 @@ namespace StreamControl {
 	/// </summary>
 	public partial class StreamControl2 : System.Windows.Controls.UserControl {
 		/// <summary>
-		/// Call-back when the play position has been reset to the (possita) start.
+		/// Call-back when the play position has been reset to the start.
 		/// </summary>
 		public delegate void handler();
 		public handler cbResetIndex;
@@ -261,7 +261,6 @@ namespace StreamControl {
 			if (null == deviceID)
 				return;
 			if (0 != e.AddedItems.Count) {
-				int timerIndex = deviceID.Items.IndexOf(e.AddedItems[0]);
 				isDirty = true;
 				refreshEnabled = true;
 				// The stream is paused too, so that it does not play on behind the paused buttons.
