@@ -1,6 +1,6 @@
 namespace MExcelToMidi {
 	/// <summary>
-	/// This interface exposes only the members of <c>MidiBufferBase</c> that
+	/// This interface exposes only the members of <c>MidiBuffer</c> that
 	/// don't use marshaling and delegates.
 	/// </summary>
 	interface IMidiBuffer {

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace MExcelToMidi {
 	/// <summary>
 	/// This interface lists the different kinds of events that can added to
-	/// a <c>MidiPatchBuffer</c>, which stores MIDI events and SysEx messages,
+	/// a <c>MidiBuffer</c>, which stores MIDI events and SysEx messages,
 	/// and sends them in the correct order.  Some methods (like those for setting
 	/// the pitch bend range and setting the program) add to a list of events
 	/// that will be sent immediately when <c>midiOutPrepare()</c> is called.
