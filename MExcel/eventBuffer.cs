@@ -1,4 +1,5 @@
 using System;
+using MExcelToMidi;
 
 namespace MExcel
 {
@@ -406,11 +407,11 @@ namespace MExcel
                     {
                         switch (control)
                         {
-                            case 6:
+                            case (byte)ControlBytes.DATA_ENTRY_MSB:
                                 m_addState = addState.NrpnMsb;
                                 break;
-                            case 96:
-                            case 97:
+                            case (byte)ControlBytes.DATA_INCREMENT:
+                            case (byte)ControlBytes.DATA_DECREMENT:
                                 m_addState = addState.NrpnLsb;
                                 break;
                             default:
@@ -475,7 +476,7 @@ namespace MExcel
                     break;
 
                 case addState.RpnIdMsb:
-                    if ((ch0 == m_accumulator.ch0) && (control == 100))
+                    if ((ch0 == m_accumulator.ch0) && (control == (byte)ControlBytes.RPN_LSB))
                     {
                         m_accumulator.union.rpn.idLsb = value;
                         m_addState = addState.RpnIdLsb;
@@ -491,13 +492,13 @@ namespace MExcel
                     {
                         switch (control)
                         {
-                            case 6:
+                            case (byte)ControlBytes.DATA_ENTRY_MSB:
                                 m_accumulator.time = time;
                                 m_accumulator.union.rpn.valueMsb = value;
                                 m_addState = addState.RpnMsb;
                                 break;
-                            case 96:
-                            case 97:
+                            case (byte)ControlBytes.DATA_INCREMENT:
+                            case (byte)ControlBytes.DATA_DECREMENT:
                                 m_addState = addState.RpnLsb;
                                 break;
                             default:
@@ -521,7 +522,7 @@ namespace MExcel
                             addRpnGridEvent(time, ch0, m_accumulator.union.rpn.idMsb, m_accumulator.union.rpn.idLsb, m_accumulator.union.rpn.valueMsb, value);
                             m_addState = addState.RpnLsb;
                         }
-                        else if ((control == 101) && (value == 127))
+                        else if ((control == (byte)ControlBytes.RPN_MSB) && (value == 127))
                         {
                             addRpnGridEvent(time, ch0, m_accumulator.union.rpn.idMsb, m_accumulator.union.rpn.idLsb, m_accumulator.union.rpn.valueMsb, 0);
                             m_addState = addState.RpnEndMsb;
@@ -542,7 +543,7 @@ namespace MExcel
                 case addState.RpnLsb:
                     if (ch0 == m_accumulator.ch0)
                     {
-                        if ((control == 101) && (value == 127))
+                        if ((control == (byte)ControlBytes.RPN_MSB) && (value == 127))
                         {
                             m_addState = addState.RpnEndMsb;
                         }
@@ -558,7 +559,7 @@ namespace MExcel
                 case addState.RpnEndMsb:
                     if (ch0 == m_accumulator.ch0)
                     {
-                        if ((control == 100) && (value == 127))
+                        if ((control == (byte)ControlBytes.RPN_LSB) && (value == 127))
                         {
                             m_addState = addState.none;
                         }
@@ -615,13 +616,13 @@ namespace MExcel
                         m_accumulator.ch0 = ch0;
                         m_addState = addState.NrpnIdMsb;
                         break;
-                    case 101:
+                    case (byte)ControlBytes.RPN_MSB:
                         m_accumulator.type = gridEventType.rpn;
                         m_accumulator.ch0 = ch0;
                         m_accumulator.union.rpn.idMsb = value;
                         m_addState = addState.RpnIdMsb;
                         break;
-                    case 100:
+                    case (byte)ControlBytes.RPN_LSB:
                     default:
                         m_addState = addState.none;
                         break;

@@ -273,7 +273,7 @@ namespace MExcelToMidi
 
 			// data value byte #1
 			// registered parameter - #1
-			event_union.msg.loWhiB = 101;
+			event_union.msg.loWhiB = (byte)ControlBytes.RPN_MSB;
 			
 			// data value byte #2
 			// registered parameter - #1 value: the parameter number
@@ -292,7 +292,7 @@ namespace MExcelToMidi
 
 			// data value byte #1
 			// registered parameter - #2
-			event_union.msg.loWhiB = 100;
+			event_union.msg.loWhiB = (byte)ControlBytes.RPN_LSB;
 			
 			// data value byte #2
 			// registered parameter - #2 value 0
@@ -311,7 +311,7 @@ namespace MExcelToMidi
 
 			// data value byte #1
 			// Data Entry Controller MSB
-			event_union.msg.loWhiB = 6;
+			event_union.msg.loWhiB = (byte)ControlBytes.DATA_ENTRY_MSB;
 			
 			// data value byte #2
 			// msb
@@ -353,7 +353,7 @@ namespace MExcelToMidi
 
 			// data value byte #1
 			// registered parameter - #1
-			event_union.msg.loWhiB = 101;
+			event_union.msg.loWhiB = (byte)ControlBytes.RPN_MSB;
 			
 			// data value byte #2
 			// registered parameter - #1 value 127
@@ -372,7 +372,7 @@ namespace MExcelToMidi
 
 			// data value byte #1
 			// registered parameter - #2
-			event_union.msg.loWhiB = 100;
+			event_union.msg.loWhiB = (byte)ControlBytes.RPN_LSB;
 			
 			// data value byte #2
 			// registered parameter - #2 value 127

@@ -129,7 +129,7 @@ namespace MExcelToMidi
             public TimeSteps()
             {
                 m_timeStepIndices = new uint[m_bufferLength, m_nSubBuffers];
-                m_timeSteps = new timeStep[m_bufferLength / 12 * m_nSubBuffers];
+                m_timeSteps = new timeStep[m_bufferLength / mmsystem.midiEventShort.size * m_nSubBuffers];
             }
 
             /// <summary>
@@ -391,7 +391,7 @@ namespace MExcelToMidi
             {
                 for (uint i = m_currSubBuf; i < m_nSubBuffers; ++i)
                 {
-                    int nEventsThisSubBuffer = (int)(m_subBuffers[i].remains/12);
+                    int nEventsThisSubBuffer = (int)(m_subBuffers[i].remains/mmsystem.midiEventShort.size);
                     if (nEvents <= nEventsThisSubBuffer)
                         return true;
                     else
@@ -668,9 +668,9 @@ namespace MExcelToMidi
                                 mmsystem.midiOutShortMsg(m_midiStreamHandle, prgrmEvnt.evnt);
                                 break;
                             case evntTempo:     // tempo change
-                                // Property 2 receives the tempo value; this routes through
+                                // The tempo property receives the tempo value; this routes through
                                 // MidiBuffer.setProperty to the stream.
-                                m_owner.setProperty(2, (uint)value);
+                                m_owner.setProperty(mmsystem.MIDIPROP_TEMPO, (uint)value);
                                 break;
                             default:
                                 // Controller values are 14-bit, with the MSB taken from bits
@@ -841,7 +841,7 @@ namespace MExcelToMidi
             else
             {
                 // Sets bit 0x40 in the event's high byte to request a callback at this event.
-                shortEvent.hiWhiB |= 0x40;  // register callback time in 4. byte
+                shortEvent.hiWhiB |= mmsystem.MEVT_CALLBACK;  // register callback time in 4. byte
                 index2D dataIndex = localAddMidievent(shortEvent, time);
                 m_timeSteps.addTimeAndDataIndex(time, dataIndex, timeDbl);
                 // Reset sets this to -1, so the very first event, even at time 0, starts a new

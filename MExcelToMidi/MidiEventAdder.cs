@@ -338,9 +338,9 @@ namespace MExcelToMidi
 			msg.loWloB = (byte)(microSecondsPerBeat & 0xFF);
 			msg.loWhiB = (byte)((microSecondsPerBeat / 256) & 0xFF);
 			msg.hiWloB = (byte)((microSecondsPerBeat / 256 / 256) & 0xFF);
-			// hiWhiB set to 1 marks the message as a tempo meta event instead of a short event;
+			// hiWhiB set to MEVT_TEMPO marks the message as a tempo meta event instead of a short event;
 			// the low three bytes hold microseconds per beat, little-endian.
-			msg.hiWhiB = 1;
+			msg.hiWhiB = mmsystem.MEVT_TEMPO;
 			addMidievent (msg, time);
 			
 			addHistoryTempo (time, (uint)microSecondsPerBeat);

@@ -18,17 +18,17 @@ namespace MExcelToMidi
 
         public int addRpn(int number, int value, double time)
         {
-            return this.addRpn(6, number, value, time);
+            return this.addRpn((int)ControlBytes.DATA_ENTRY_MSB, number, value, time);
         }
 
         public int addRpndec(int number, int value, double time)
         {
-            return this.addRpn(0x61, number, value, time);
+            return this.addRpn((int)ControlBytes.DATA_DECREMENT, number, value, time);
         }
 
         public int addRpninc(int number, int value, double time)
         {
-            return this.addRpn(0x60, number, value, time);
+            return this.addRpn((int)ControlBytes.DATA_INCREMENT, number, value, time);
         }
 
         protected abstract int addRpn(int control, int number, int value, double time);

@@ -28,12 +28,12 @@ namespace MExcelToMidi
 			uint deltaTime = time - m_latestTime;
 			
 			switch (shortEvent.hiWhiB) {
-				case 0: {
+				case mmsystem.MEVT_SHORTMSG: {
 					addShortEvent (shortEvent, deltaTime);
 					m_latestTime = time;
 				} break;
 				
-				case 1: {
+				case mmsystem.MEVT_TEMPO: {
 					// Tempo events go only to the track built with addTempoChanges; elsewhere they
 					// are dropped and the last time stays unchanged.
 					if (m_addTempoChanges)
@@ -93,27 +93,27 @@ namespace MExcelToMidi
 			m_writer.Write ((byte)0);
 			// RPN 0/0 selects pitch bend sensitivity, and the closing 127/127 deselects it.
 			m_writer.Write ((byte)(0xB0 | midiChannel));
-			m_writer.Write ((byte)101);
+			m_writer.Write ((byte)ControlBytes.RPN_MSB);
 			m_writer.Write ((byte)0);
 
 			m_writer.Write ((byte)0);
 			m_writer.Write ((byte)(0xB0 | midiChannel));
-			m_writer.Write ((byte)100);
+			m_writer.Write ((byte)ControlBytes.RPN_LSB);
 			m_writer.Write ((byte)0);
 
 			m_writer.Write ((byte)0);
 			m_writer.Write ((byte)(0xB0 | midiChannel));
-			m_writer.Write ((byte)6);		// Data Entry MSB.
+			m_writer.Write ((byte)ControlBytes.DATA_ENTRY_MSB);
 			m_writer.Write (pBendRange);	// Value.
 
 			m_writer.Write ((byte)0);
 			m_writer.Write ((byte)(0xB0 | midiChannel));
-			m_writer.Write ((byte)101);
+			m_writer.Write ((byte)ControlBytes.RPN_MSB);
 			m_writer.Write ((byte)127);
 
 			m_writer.Write ((byte)0);
 			m_writer.Write ((byte)(0xB0 | midiChannel));
-			m_writer.Write ((byte)100);
+			m_writer.Write ((byte)ControlBytes.RPN_LSB);
 			m_writer.Write ((byte)127);
 		}
 		

@@ -441,8 +441,8 @@ namespace MExcelToMidi
             {
                 get
                 {
-                    if ((shortEvnt.evnt.evnt & MEVT_F_LONG) == 0) return 12;
-                    else return (12 + (shortEvnt.evnt.evnt & 0x00FFFFFF)); // parameter length is between 0 and 2^24-1 bytes
+                    if ((shortEvnt.evnt.evnt & MEVT_F_LONG) == 0) return midiEventShort.size;
+                    else return (midiEventShort.size + (shortEvnt.evnt.evnt & 0x00FFFFFF)); // parameter length is between 0 and 2^24-1 bytes
                 }
             }
         }
@@ -603,13 +603,13 @@ namespace MExcelToMidi
 
             private string technology2string()
             {
-                if (technology == 1) return "technology = MIDI hardware port.";
-                else if (technology == 2) return "technology = Synthesizer.";
-                else if (technology == 3) return "technology = Square wave synthesizer.";
-                else if (technology == 4) return "technology = FM synthesizer.";
-                else if (technology == 5) return "technology = Microsoft MIDI mapper.";
-                else if (technology == 6) return "technology = Hardware wavetable synthesizer.";
-                else if (technology == 7) return "technology = Software synthesizer.";
+                if (technology == MOD_MIDIPORT) return "technology = MIDI hardware port.";
+                else if (technology == MOD_SYNTH) return "technology = Synthesizer.";
+                else if (technology == MOD_SQSYNTH) return "technology = Square wave synthesizer.";
+                else if (technology == MOD_FMSYNTH) return "technology = FM synthesizer.";
+                else if (technology == MOD_MAPPER) return "technology = Microsoft MIDI mapper.";
+                else if (technology == MOD_WAVETABLE) return "technology = Hardware wavetable synthesizer.";
+                else if (technology == MOD_SWSYNTH) return "technology = Software synthesizer.";
                 else return "technology = unknown";
             }
             private string support2string()
