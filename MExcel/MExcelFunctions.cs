@@ -47,8 +47,7 @@ namespace MExcel
         {
             // Excel lists a COM class as an automation add-in when its CLSID key has a
             // "Programmable" subkey.
-            string s = @"CLSID\{" + type.GUID.ToString().ToUpper() + @"}\Programmable";
-            return s;
+            return @"CLSID\{" + type.GUID.ToString().ToUpper() + @"}\Programmable";
         }
 
         #endregion //Register/ UnRegister Functions
@@ -241,7 +240,7 @@ namespace MExcel
             {
                 // Equal temperament with key 69 (A4) at 440 Hz. Key 60 gives 440*2^(-9/12), about
                 // 261.63.
-                double hz = Math.Pow(2.0, (double)(keyNum - 69) / 12.0) * 440.0;
+                double hz = Math.Pow(2.0, (keyNum - 69) / 12.0) * 440.0;
 
                 // return double
                 return hz;
@@ -335,8 +334,7 @@ namespace MExcel
                 return "";
             }
             // 1200 cents is one octave, a ratio of 2, and 100 cents gives about 1.0595.
-            double retVal = Math.Pow(2.0, (double)(pitch) / 1200.0);
-            return retVal;
+            return Math.Pow(2.0, (double)(pitch) / 1200.0);
         }
 
         /// <summary>
@@ -359,8 +357,7 @@ namespace MExcel
             }
             // A ratio of 2 gives 1200. A ratio of zero gives negative infinity and a negative
             // ratio gives NaN. Both are returned as numbers, not as an empty cell.
-            double retVal = 1200.0 * Math.Log((double)ratio, 2.0);
-            return retVal;
+            return 1200.0 * Math.Log((double)ratio, 2.0);
         }
         #endregion //for VSTO
     }

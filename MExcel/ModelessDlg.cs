@@ -357,8 +357,7 @@ namespace MExcel
 		{
 			if (IntPtr.Zero != m_hhook)
 			{
-				IntPtr hh = m_hhook;
-                UnhookWindowsHookEx(hh);
+                UnhookWindowsHookEx(m_hhook);
 				m_hhook = IntPtr.Zero;
 			}
 

@@ -823,11 +823,11 @@ namespace MExcel
                 // only their first channel.
                 if (cfg.pbendMode)
                 {
-                    list.Add(new InstrumentSettings(cfg.instrumentNo, cfg.midiChannels1, cfg.pbendRange, (int)cfg.deviceID, caps.name, cfg.programID));
+                    list.Add(new InstrumentSettings(cfg.instrumentNo, cfg.midiChannels1, cfg.pbendRange, cfg.deviceID, caps.name, cfg.programID));
                 }
                 else
                 {
-                    list.Add(new InstrumentSettings(cfg.instrumentNo, cfg.midiChannels1[0], (int)cfg.deviceID, caps.name, cfg.programID));
+                    list.Add(new InstrumentSettings(cfg.instrumentNo, cfg.midiChannels1[0], cfg.deviceID, caps.name, cfg.programID));
                 }
             }
             uint clocksPerBeat = midiServer.clocksPerBeat;
@@ -901,8 +901,8 @@ namespace MExcel
                                 midiChannels = new List<int>();
                                 // Channels are 1-based. Device 0 gets channel 1 and device 3 gets
                                 // channel 4.
-                                midiChannels.Add((int)deviceId + 1); // first device ch == 1
-                                midiServer.addInstrumentCfg((int)deviceId, 0, midiChannels, "unknown", false, 1, 0);
+                                midiChannels.Add(deviceId + 1); // first device ch == 1
+                                midiServer.addInstrumentCfg(deviceId, 0, midiChannels, "unknown", false, 1, 0);
                             }
                             wr = true;
                         }
@@ -961,7 +961,6 @@ namespace MExcel
                 }
                 catch (Exception ex)
                 {
-                    string mess = ex.Message;
                 }
                 if (stream == null)
                 {

@@ -137,7 +137,7 @@ namespace MExcelToMidi
 				noteAdderBuffer.reset ();
 				noteAdderBuffer.prepareInstrument ();
 				
-				eventAdder.addNoteAdder (noteAdderBuffer as INoteAdderBuffer);
+				eventAdder.addNoteAdder (noteAdderBuffer);
 				
 				// Instruments on one device share its event adder, which is listed once.
 				if (!m_midiEventAdders.Contains (eventAdder))

@@ -94,7 +94,7 @@ namespace MExcelToMidi
             {
                 pEvent->evnt.evnt |= mmsystem.MEVT_F_CALLBACK;
                 m_timeSteps.addTimeAndDataIndex(time, index, dTime);
-                m_latestCallbackTime = (long)time;
+                m_latestCallbackTime = time;
             }
         }
 

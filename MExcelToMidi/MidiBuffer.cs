@@ -243,8 +243,7 @@ namespace MExcelToMidi
 
             public uint getTimeStep(index2D dataIndex)
             {
-                uint index = m_timeStepIndices[dataIndex.index1, dataIndex.index2];
-                return index;
+                return m_timeStepIndices[dataIndex.index1, dataIndex.index2];
             }
 
             public uint getTimeFromDataIndex(index2D dataIndex)
@@ -735,7 +734,7 @@ namespace MExcelToMidi
                 base.prepareTuningSysEx(channelKeys, deviceID);
                 // 7 header bytes plus the closing 0xF7 make 8, plus 4 bytes per tuned key; for
                 // example 3 keys give 20 bytes.
-                return m_length = (uint)8 + count * 4;
+                return m_length = 8 + count * 4;
             }
 
             unsafe protected override void writeTuningData(byte tableKey, byte tuningKey, byte keyAdjustHi, byte keyAdjustLo)
@@ -846,7 +845,7 @@ namespace MExcelToMidi
                 m_timeSteps.addTimeAndDataIndex(time, dataIndex, timeDbl);
                 // Reset sets this to -1, so the very first event, even at time 0, starts a new
                 // step.
-                m_latestCallbackTime = (long)time;
+                m_latestCallbackTime = time;
             }
         }
 

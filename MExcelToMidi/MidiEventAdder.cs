@@ -72,7 +72,7 @@ namespace MExcelToMidi
 			{
 				value = 1.0;
 			}
-			int value_i = (int) Math.Round (((double)((1 << 14) - 1)) * value);
+			int value_i = (int) Math.Round (((1 << 14) - 1) * value);
 			
 			byte msb = (byte)(((1 << 7) - 1) & (value_i >> 7));
 			mmsystem.shortEvent_union shortEvent = mmsystem.mkEventControl (midiChannel, control, msb);
@@ -181,7 +181,7 @@ namespace MExcelToMidi
 				value = 1.0;
 			}
 			// Full range is 0..16383, and 0.5 maps to 8192, the center of the bend range.
-			int value_i = (int) Math.Round (((double)((1 << 14) - 1)) * value);
+			int value_i = (int) Math.Round (((1 << 14) - 1) * value);
 			byte msb = (byte)(value_i >> 7);
 			byte lsb = (byte)(value_i & 127);
 			mmsystem.shortEvent_union shortEvent = mmsystem.mkEventBend (midiChannelZ, msb, lsb);
@@ -211,7 +211,7 @@ namespace MExcelToMidi
 		{
 			// Note adders are flushed up to the tempo tick so their earlier events are written
 			// before the tempo event.
-			uint ticks = (uint) (time * (double)(clocksPerBeat));
+			uint ticks = (uint) (time * clocksPerBeat);
 			
 			foreach (INoteAdderBuffer adder in m_noteAdders) {
 				adder.update (ticks, time);

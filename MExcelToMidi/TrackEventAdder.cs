@@ -266,7 +266,7 @@ namespace MExcelToMidi
 					m_output.Write ((byte)0xF0);
 					wrVarLength (m_output, sysExLength);
 					m_output.Write ((byte)0x7F);
-					m_output.Write ((byte)m_localDeviceID);
+					m_output.Write (m_localDeviceID);
 					m_output.Write ((byte)0x08);
 					m_output.Write ((byte)0x02);
 					m_output.Write ((byte)0);
