@@ -635,12 +635,12 @@ namespace MExcelToMidi
             /// </summary>
             public void setContext(uint time)
             {
-                foreach (var tracks in m_subStories)
+                foreach (var subStory in m_subStories)
                 {
                     int value = 0;
                     bool bMatch = false;
-                    byte channel = (byte)(tracks.Key >> 8);
-                    foreach (timeChange timeChange in tracks.Value)
+                    byte channel = (byte)(subStory.Key >> 8);
+                    foreach (timeChange timeChange in subStory.Value)
                     {
                         if (timeChange.time > time)
                             break;
@@ -649,7 +649,7 @@ namespace MExcelToMidi
                     }
 
                     if (bMatch)
-                        switch ((byte)(tracks.Key & 0xff))
+                        switch ((byte)(subStory.Key & 0xff))
                         {
                             // The stored value is msb*256 + lsb, as built by addHistoryPitchBend,
                             // so the high byte is taken with a shift of 8.
@@ -675,7 +675,7 @@ namespace MExcelToMidi
                                 // Controller values are 14-bit, with the MSB taken from bits
                                 // 7..13. For example 8256 gives MSB 64 and LSB 64.
                                 byte vMSB = (byte)((value >> 7) & 0x7f);
-                                byte ctrlIndex = (byte)tracks.Key;
+                                byte ctrlIndex = (byte)subStory.Key;
                                 mmsystem.shortEvent_union ctrlEvntMSB = mmsystem.mkEventControl(channel, ctrlIndex, vMSB);
                                 mmsystem.midiOutShortMsg(m_midiStreamHandle, ctrlEvntMSB.evnt);
                                 // Only controllers 0..31 have an LSB partner at controller number
